@@ -1,0 +1,7 @@
+namespace PrinterSetup
+{
+    class DriverEntry
+    {
+        public string Name = "", Package = "";
+    }
+}

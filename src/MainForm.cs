@@ -1,0 +1,100 @@
+using System;
+using System.Collections.Generic;
+using System.Drawing;
+using System.Windows.Forms;
+
+namespace PrinterSetup
+{
+    /// <summary>
+    /// The shell: one window with a navigation bar over the four screens. It owns the driver catalog,
+    /// the logger and UI-thread marshalling that every screen uses.
+    /// </summary>
+    class MainForm : Form
+    {
+        public readonly Logger Logger = new Logger();
+        public event EventHandler CatalogLoaded;
+        Catalog _catalog;
+        readonly Panel _content;
+        readonly List<Button> _nav = new List<Button>();
+        readonly List<Control> _screens = new List<Control>();
+        InstallView _install;
+
+        /// <summary>Null until a driver server answered. Setting it tells every screen to match again.</summary>
+        public Catalog Catalog
+        {
+            get { return _catalog; }
+            set { _catalog = value; if (CatalogLoaded != null) CatalogLoaded(this, EventArgs.Empty); }
+        }
+
+        public MainForm()
+        {
+            Text = "MELTATRA 복합기 설정";
+            ClientSize = new Size(1000, 600);
+            FormBorderStyle = FormBorderStyle.FixedSingle;
+            MaximizeBox = false;
+            StartPosition = FormStartPosition.CenterScreen;
+            BackColor = Theme.Bg;
+            Font = Theme.F(9.5f);
+
+            Panel bar = new Panel { Location = Point.Empty, Size = new Size(1000, 56), BackColor = Theme.Card };
+            Controls.Add(bar);
+            _content = new Panel { Location = new Point(0, 64), Size = new Size(1000, 536), BackColor = Theme.Bg };
+            Controls.Add(_content);
+
+            _install = new InstallView(this);
+            AddScreen(bar, "프린터 설치", _install);
+            AddScreen(bar, "SMB 스캔", new SmbScanPanel(this));
+            AddScreen(bar, "FTP 스캔", new FtpScanPanel(this));
+            AddScreen(bar, "BOX 스캔", new BoxScanPanel(this));
+            Show(0);
+            Logger.Write("프로그램 시작 " + Application.ProductVersion);
+        }
+
+        void AddScreen(Panel bar, string title, Control screen)
+        {
+            int index = _screens.Count;
+            Button b = Theme.Secondary(title, 20 + index * 136, 10, 128, 36);
+            b.Click += delegate { Show(index); };
+            bar.Controls.Add(b);
+            _nav.Add(b);
+            screen.Location = Point.Empty; screen.Size = _content.Size; screen.Visible = false;
+            _content.Controls.Add(screen);
+            _screens.Add(screen);
+        }
+
+        void Show(int index)
+        {
+            for (int i = 0; i < _screens.Count; i++)
+            {
+                _screens[i].Visible = i == index;
+                _nav[i].BackColor = i == index ? Theme.Brand : Color.White;
+                _nav[i].ForeColor = i == index ? Color.White : Theme.Text;
+            }
+        }
+
+        /// <summary>Runs the delegate on the UI thread; after the window has closed it is dropped.</summary>
+        public void UI(MethodInvoker action)
+        {
+            if (IsDisposed || Disposing) return;
+            try
+            {
+                if (!IsHandleCreated) return;
+                if (InvokeRequired) BeginInvoke(action); else action();
+            }
+            catch (ObjectDisposedException) { }
+            catch (InvalidOperationException) { }
+        }
+
+        /// <summary>Navigation is locked while any screen is busy, so a job is not left behind half done.</summary>
+        public void UpdateWorkState()
+        {
+            bool busy = _install != null && _install.Busy;
+            foreach (Control c in _screens)
+            {
+                ScanPanelBase p = c as ScanPanelBase;
+                if (p != null && p.Working) busy = true;
+            }
+            foreach (Button b in _nav) b.Enabled = !busy;
+        }
+    }
+}

@@ -1,0 +1,14 @@
+// Stand-in infrastructure: the SNMP agent of a stand-in copier.
+using System;
+using System.Collections.Generic;
+using System.Net;
+
+namespace Devices
+{
+    class SnmpAgent
+    {
+        public SnmpAgent(IPAddress address, Dictionary<string, string> mib) { }
+        public void Start() { throw new NotImplementedException("SnmpAgent: [B]"); }
+        public void Stop() { }
+    }
+}
