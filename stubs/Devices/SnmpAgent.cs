@@ -8,7 +8,8 @@ namespace Devices
     class SnmpAgent
     {
         public SnmpAgent(IPAddress address, Dictionary<string, string> mib) { }
-        public void Start() { throw new NotImplementedException("SnmpAgent: [B]"); }
+        // Placeholder until [B]: no SNMP answers yet.
+        public void Start() { }
         public void Stop() { }
     }
 }
