@@ -14,6 +14,7 @@ namespace PrinterSetup
 
         public static string Phone { get { return Get("Phone", ""); } }
         public static string SnmpCommunity { get { return Get("SnmpCommunity", "public"); } }
+        public static string DiagnosticsUploadUrl { get { return Get("DiagnosticsUploadUrl", ""); } }
 
         // Several driver servers may be listed, separated by spaces or commas; the first that answers wins.
         public static string[] ServerUrls
