@@ -13,6 +13,7 @@ namespace Devices
         public static readonly Dictionary<string, Func<string, Device>> Kinds = new Dictionary<string, Func<string, Device>>(StringComparer.OrdinalIgnoreCase)
         {
             { "apeos", ip => new Apeos(ip) },
+            { "m6630", ip => new KyoceraM6630(ip) },
         };
 
         static int Main(string[] args)
