@@ -12,6 +12,8 @@ namespace Devices
         /// <summary>Device kinds by the name used on the command line.</summary>
         public static readonly Dictionary<string, Func<string, Device>> Kinds = new Dictionary<string, Func<string, Device>>(StringComparer.OrdinalIgnoreCase)
         {
+            { "c3326", ip => new CanonRemoteUi(ip, "iR-ADV C3326", false) },
+            { "canon-compat", ip => new CanonRemoteUi(ip, "iR-ADV DX C3826", true) },
         };
 
         static int Main(string[] args)
