@@ -86,7 +86,7 @@ namespace PrinterSetup
             string top = client.Send("/", null, out status);
             Match model = Regex.Match(top, "id=[\"']deviceName[\"'][^>]*>([^<]+)<", RegexOptions.IgnoreCase);
             string login = status == 200 && model.Success && Regex.IsMatch(top, "<title>[^<]*Remote UI", RegexOptions.IgnoreCase) ? Form(top, "/login") : null;
-            if (login == null) throw new NotSupportedException("캐논 리모트 UI 화면이 아니에요.");
+            if (login == null) throw new NotSupportedException("캐논 리모트 UI 화면이 아니라서 이 주소는 자동 등록을 지원하지 않아요.");
             client.ModelName = WebUtility.HtmlDecode(model.Groups[1].Value).Trim();
             if (password == null) return client;
             var fields = Hidden(login);
