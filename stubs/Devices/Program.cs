@@ -14,6 +14,8 @@ namespace Devices
         {
             { "apeos", ip => new Apeos(ip) },
             { "m6630", ip => new KyoceraM6630(ip) },
+            { "c3326", ip => new CanonRemoteUi(ip, "iR-ADV C3326", false) },
+            { "canon-compat", ip => new CanonRemoteUi(ip, "iR-ADV DX C3826", true) },
         };
 
         static int Main(string[] args)
