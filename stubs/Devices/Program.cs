@@ -12,6 +12,8 @@ namespace Devices
         /// <summary>Device kinds by the name used on the command line.</summary>
         public static readonly Dictionary<string, Func<string, Device>> Kinds = new Dictionary<string, Func<string, Device>>(StringComparer.OrdinalIgnoreCase)
         {
+            { "mf756", ip => new CanonMf756(ip) },
+            { "gx7000", ip => new CanonGx7000(ip) },
         };
 
         static int Main(string[] args)
