@@ -16,6 +16,8 @@ namespace Devices
             { "m6630", ip => new KyoceraM6630(ip) },
             { "c3326", ip => new CanonRemoteUi(ip, "iR-ADV C3326", false) },
             { "canon-compat", ip => new CanonRemoteUi(ip, "iR-ADV DX C3826", true) },
+            { "mf756", ip => new CanonMf756(ip) },
+            { "gx7000", ip => new CanonGx7000(ip) },
         };
 
         static int Main(string[] args)
