@@ -71,6 +71,7 @@ namespace Devices
         readonly TcpListener _listener;
         readonly Func<HttpRequest, HttpResponse> _handler;
         readonly X509Certificate2 _certificate;
+        readonly List<TcpClient> _clients = new List<TcpClient>();
         volatile bool _stopped;
 
         public HttpServer(IPAddress ip, int port, Func<HttpRequest, HttpResponse> handler, X509Certificate2 certificate = null)
@@ -87,7 +88,13 @@ namespace Devices
             new Thread(Accept) { IsBackground = true }.Start();
         }
 
-        public void Stop() { _stopped = true; try { _listener.Stop(); } catch { } }
+        // Open keep-alive connections are closed too, so a device started again on the same address is the one that answers.
+        public void Stop()
+        {
+            _stopped = true;
+            try { _listener.Stop(); } catch { }
+            lock (_clients) foreach (TcpClient c in _clients) c.Close();
+        }
 
         void Accept()
         {
@@ -101,6 +108,7 @@ namespace Devices
 
         void Serve(TcpClient client)
         {
+            lock (_clients) _clients.Add(client);
             using (client)
             {
                 try
@@ -126,6 +134,7 @@ namespace Devices
                     }
                 }
                 catch { }
+                finally { lock (_clients) _clients.Remove(client); }
             }
         }
 
