@@ -12,6 +12,9 @@ namespace Devices
         /// <summary>Device kinds by the name used on the command line.</summary>
         public static readonly Dictionary<string, Func<string, Device>> Kinds = new Dictionary<string, Func<string, Device>>(StringComparer.OrdinalIgnoreCase)
         {
+            { "d450", ip => new D450(ip) },
+            { "n500", ip => new N500(ip) },
+            { "c280", ip => new C280(ip) },
         };
 
         static int Main(string[] args)
