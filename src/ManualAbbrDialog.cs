@@ -46,6 +46,8 @@ namespace PrinterSetup
             cancel.DialogResult = DialogResult.Cancel;
             Controls.Add(copy); Controls.Add(done); Controls.Add(cancel);
             CancelButton = cancel;
+            // Focus on the button, so the values are not shown all selected.
+            ActiveControl = done;
         }
     }
 }
