@@ -18,6 +18,9 @@ namespace Devices
             { "canon-compat", ip => new CanonRemoteUi(ip, "iR-ADV DX C3826", true) },
             { "mf756", ip => new CanonMf756(ip) },
             { "gx7000", ip => new CanonGx7000(ip) },
+            { "d450", ip => new D450(ip) },
+            { "n500", ip => new N500(ip) },
+            { "c280", ip => new C280(ip) },
         };
 
         static int Main(string[] args)
