@@ -81,27 +81,31 @@ namespace PrinterSetup
         const string SysDescrOid = "1.3.6.1.2.1.1.1.0", HrDescrOid = "1.3.6.1.2.1.25.3.2.1.3.1";
 
         /// <summary>
-        /// Asks every target for sysDescr and hrDeviceDescr at once over one socket, waits timeoutMs for the answers and
-        /// sends again what is still unanswered, retries times. Devices that answered anything are returned by IP.
+        /// Asks every target for sysDescr at once over one socket, and each that answers for hrDeviceDescr; waits up to
+        /// timeoutMs per round and sends again what is still unanswered, retries times. Devices that answered are
+        /// returned by IP.
         /// </summary>
         public static Dictionary<string, DeviceInfo> Scan(List<IPAddress> targets, string community, int timeoutMs, int retries)
         {
-            string[] oids = { SysDescrOid, HrDescrOid };
             Dictionary<string, DeviceInfo> found = new Dictionary<string, DeviceInfo>();
-            // The request id names the target and the value asked for: target index * 2 + OID index.
+            // The request id names the target and the value asked for: target index * 2, + 1 for hrDeviceDescr.
             HashSet<int> open = new HashSet<int>();
-            for (int i = 0; i < targets.Count * oids.Length; i++) open.Add(i);
+            for (int i = 0; i < targets.Count; i++) open.Add(i * 2);
             using (UdpClient udp = new UdpClient(0))
             {
+                // Requests to absent hosts wait in the ARP queue on the socket's send buffer; a small buffer would
+                // make a /24 sweep block.
+                udp.Client.SendBufferSize = 1 << 20;
+                Action<int> send = delegate(int id)
+                {
+                    byte[] request = BuildGet(community, id, id % 2 == 0 ? SysDescrOid : HrDescrOid);
+                    try { udp.Send(request, request.Length, new IPEndPoint(targets[id / 2], 161)); }
+                    catch (SocketException) { }
+                };
                 for (int round = 0; round <= retries && open.Count > 0; round++)
                 {
-                    foreach (int id in open)
-                    {
-                        byte[] request = BuildGet(community, id, oids[id % 2]);
-                        try { udp.Send(request, request.Length, new IPEndPoint(targets[id / 2], 161)); }
-                        catch (SocketException) { }
-                    }
                     DateTime end = DateTime.UtcNow.AddMilliseconds(timeoutMs);
+                    foreach (int id in new List<int>(open)) send(id);
                     while (open.Count > 0)
                     {
                         int left = (int)(end - DateTime.UtcNow).TotalMilliseconds;
@@ -118,7 +122,8 @@ namespace PrinterSetup
                         DeviceInfo d;
                         if (!found.TryGetValue(ip, out d)) found[ip] = d = new DeviceInfo { Ip = ip };
                         value = (value ?? "").Replace("\0", "").Trim();
-                        if (rid % 2 == 0) d.SysDescr = value; else d.HrDescr = value;
+                        if (rid % 2 == 1) d.HrDescr = value;
+                        else { d.SysDescr = value; open.Add(rid + 1); send(rid + 1); }
                     }
                 }
             }
