@@ -46,6 +46,10 @@ namespace PrinterSetup
             AddScreen(bar, "SMB 스캔", new SmbScanPanel(this));
             AddScreen(bar, "FTP 스캔", new FtpScanPanel(this));
             AddScreen(bar, "BOX 스캔", new BoxScanPanel(this));
+            Button mail = Theme.Secondary("이메일 주소록", 20 + _screens.Count * 136, 10, 128, 36);
+            mail.Click += delegate { RegisterEmail(); };
+            bar.Controls.Add(mail);
+            _nav.Add(mail);
             Show(0);
             Logger.Write("프로그램 시작 " + Application.ProductVersion);
         }
@@ -69,6 +73,42 @@ namespace PrinterSetup
                 _screens[i].Visible = i == index;
                 _nav[i].BackColor = i == index ? Theme.Brand : Color.White;
                 _nav[i].ForeColor = i == index ? Color.White : Theme.Text;
+            }
+        }
+
+        /// <summary>E-mail destinations have no screen of their own: the dialog asks, and the copier's own registration runs.</summary>
+        void RegisterEmail()
+        {
+            string kind, ip, name, email, admin;
+            bool favorite;
+            using (CanonMailDialog dlg = new CanonMailDialog(""))
+            {
+                if (dlg.ShowDialog(this) != DialogResult.OK) return;
+                kind = dlg.IsGx7000 ? "gx7000" : dlg.IsMa3500 ? "ma3500" : dlg.IsKyocera ? "kyocera" : dlg.IsN500 ? "n500" : dlg.IsSindohD ? "d" : "c3326";
+                ip = dlg.CopierIp; name = dlg.EntryName; email = dlg.Email; admin = dlg.AdminPassword; favorite = dlg.Favorite;
+            }
+            Logger.Write("이메일 주소록 등록 시작 (" + ip + ", 이름 " + name + ")");
+            new System.Threading.Thread(delegate ()
+            {
+                string text = null, error = null;
+                try { text = RegisterEmail(kind, ip, name, email, favorite, admin, Logger.Write) + " (" + ip + ") 주소록에 [" + name + "] 이메일 등록 완료"; }
+                catch (Exception ex) { error = ex.Message; }
+                Logger.Write(error == null ? text : "이메일 주소록 등록 실패: " + error);
+                UI(delegate { MessageBox.Show(this, text ?? error, "이메일 주소록", MessageBoxButtons.OK, error == null ? MessageBoxIcon.Information : MessageBoxIcon.Warning); });
+            }) { IsBackground = true }.Start();
+        }
+
+        /// <summary>The model chosen in CanonMailDialog decides whose address book takes the e-mail entry.</summary>
+        internal static string RegisterEmail(string kind, string ip, string name, string email, bool favorite, string adminPassword, Action<string> log)
+        {
+            switch (kind)
+            {
+                case "gx7000": return CanonGxAddressBook.RegisterEmail(ip, name, email, adminPassword, log);
+                case "kyocera":
+                case "ma3500": return KyoceraAddressBook.RegisterEmail(ip, name, email, log, kind == "ma3500");
+                case "n500": return CopierAbbr.RegisterN500Email(ip, name, email, favorite, log);
+                case "d": return CopierAbbr.RegisterDSeriesEmail(ip, name, email, favorite, log);
+                default: return CanonAddressBook.RegisterEmail(ip, name, email, log);
             }
         }
 
