@@ -18,6 +18,7 @@ namespace PrinterSetup
         readonly List<Button> _nav = new List<Button>();
         readonly List<Control> _screens = new List<Control>();
         InstallView _install;
+        Label _serverStatus;
 
         /// <summary>Null until a driver server answered. Setting it tells every screen to match again.</summary>
         public Catalog Catalog
@@ -48,6 +49,21 @@ namespace PrinterSetup
             AddScreen(bar, "BOX 스캔", new BoxScanPanel(this));
             Show(0);
             Logger.Write("프로그램 시작 " + Application.ProductVersion);
+            _serverStatus = new Label { Location = new Point(704, 19), Size = new Size(280, 20), TextAlign = ContentAlignment.MiddleRight, AutoEllipsis = true, Font = Theme.F(9f), ForeColor = Theme.Bad, BackColor = Theme.Card };
+            bar.Controls.Add(_serverStatus);
+            // Loaded once the window exists, so that UI() can hand the result to the UI thread.
+            Load += delegate { new System.Threading.Thread(LoadCatalog) { IsBackground = true }.Start(); };
+        }
+
+        void LoadCatalog()
+        {
+            Catalog c = Catalog.Load(Logger.Write);
+            UI(delegate
+            {
+                if (c != null) { Logger.Write("드라이버 목록: " + c.ServerUrl + " (" + c.Drivers.Count + "개)"); Catalog = c; return; }
+                _serverStatus.Text = "⚠ 드라이버 서버에 연결하지 못했어요";
+                Logger.Write("드라이버 서버가 응답하지 않아 드라이버 목록 없이 시작합니다.");
+            });
         }
 
         void AddScreen(Panel bar, string title, Control screen)

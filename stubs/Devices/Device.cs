@@ -20,12 +20,13 @@ namespace Devices
         protected virtual HttpResponse Handle(HttpRequest request) { return null; }
         protected virtual System.Security.Cryptography.X509Certificates.X509Certificate2 Certificate { get { return null; } }
         protected virtual bool Http { get { return true; } }
+        /// <summary>False for stand-ins that are not copiers and answer no SNMP (the driver server).</summary>
+        protected virtual bool Snmp { get { return true; } }
 
         public Device Start()
         {
             IPAddress address = IPAddress.Parse(Ip);
-            _snmp = new SnmpAgent(address, Mib);
-            _snmp.Start();
+            if (Snmp) { _snmp = new SnmpAgent(address, Mib); _snmp.Start(); }
             if (Http) _servers.Add(new HttpServer(address, 80, Handle));
             if (Certificate != null) _servers.Add(new HttpServer(address, 443, Handle, Certificate));
             foreach (HttpServer s in _servers) s.Start();

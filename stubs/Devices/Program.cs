@@ -12,6 +12,7 @@ namespace Devices
         /// <summary>Device kinds by the name used on the command line.</summary>
         public static readonly Dictionary<string, Func<string, Device>> Kinds = new Dictionary<string, Func<string, Device>>(StringComparer.OrdinalIgnoreCase)
         {
+            { "nas", ip => new DriverServer(ip) },
         };
 
         static int Main(string[] args)
