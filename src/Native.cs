@@ -4,7 +4,13 @@ namespace PrinterSetup
 {
     static class Native
     {
-        public static bool PrinterExists(string name) { throw new NotImplementedException("Native.PrinterExists: [D]"); }
+        /// <summary>Whether a printer of that name is installed (names compare without case, as the spooler's do).</summary>
+        public static bool PrinterExists(string name)
+        {
+            foreach (string p in System.Drawing.Printing.PrinterSettings.InstalledPrinters)
+                if (string.Equals(p, name, StringComparison.OrdinalIgnoreCase)) return true;
+            return false;
+        }
         public static string SharePath(string share) { throw new NotImplementedException("Native.SharePath: [E1]"); }
     }
 }
