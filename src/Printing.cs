@@ -126,8 +126,10 @@ namespace PrinterSetup
                 if (spooler.Merge(h, printer, merged, mode) < 0) throw new InvalidOperationException(printer + " 드라이버가 인쇄 설정을 받지 않았어요.");
                 spooler.Save(h, GlobalDefaults, merged);
                 byte[] back = spooler.Read(h, GlobalDefaults);
-                if (Kept(back, DM_COLOR, ColorAt, option.Color) && Kept(back, DM_DUPLEX, DuplexAt, option.Duplex)) return null;
-                return printer + " " + option.Label + " 저장 확인 필요";
+                bool color = Kept(back, DM_COLOR, ColorAt, option.Color), sides = Kept(back, DM_DUPLEX, DuplexAt, option.Duplex);
+                if (color && sides) return null;
+                PrintOption lost = new PrintOption { Color = color ? (short)0 : option.Color, Duplex = sides ? (short)0 : option.Duplex };
+                return printer + ": " + lost.Label + " 설정 확인 필요";
             }
             finally
             {
