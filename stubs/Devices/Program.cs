@@ -21,6 +21,7 @@ namespace Devices
             { "d450", ip => new D450(ip) },
             { "n500", ip => new N500(ip) },
             { "c280", ip => new C280(ip) },
+            { "nas", ip => new DriverServer(ip) },
         };
 
         static int Main(string[] args)
