@@ -59,9 +59,8 @@ namespace PrinterSetup
             CheckBox c = new CheckBox { Text = text, Location = new Point(x, y), Size = new Size(w, h), Appearance = Appearance.Button, TextAlign = ContentAlignment.MiddleCenter, Font = F(9.5f) };
             c.FlatStyle = FlatStyle.Flat;
             c.FlatAppearance.BorderColor = Color.FromArgb(200, 206, 214);
-            c.FlatAppearance.CheckedBackColor = Brand;
             c.BackColor = Color.White;
-            c.CheckedChanged += delegate { c.ForeColor = c.Checked ? Color.White : Text; };
+            c.CheckedChanged += delegate { c.BackColor = c.Checked ? Brand : Color.White; c.ForeColor = c.Checked ? Color.White : Text; };
             return c;
         }
     }
