@@ -98,8 +98,8 @@ namespace PrinterSetup
             log("방화벽 허용: " + rule + " (TCP " + ports + ")");
         }
 
-        /// <summary>Runs a Windows command tool and returns what it printed; a non-zero exit throws with that text.</summary>
-        internal static string Run(string file, string args)
+        /// <summary>Runs a Windows command tool and returns what it printed; an exit code other than 0 (and alsoOk) throws with that text.</summary>
+        internal static string Run(string file, string args, params int[] alsoOk)
         {
             // Console tools print in the OEM code page (949 on Korean Windows).
             Encoding oem = Encoding.GetEncoding(CultureInfo.CurrentCulture.TextInfo.OEMCodePage);
@@ -110,7 +110,7 @@ namespace PrinterSetup
                 string output = p.StandardOutput.ReadToEnd();
                 p.WaitForExit();
                 output = (output + error.Result).Trim();
-                if (p.ExitCode != 0) throw new Exception(Path.GetFileName(file) + " 명령이 실패했어요 (" + p.ExitCode + "): " + output);
+                if (p.ExitCode != 0 && Array.IndexOf(alsoOk, p.ExitCode) < 0) throw new Exception(Path.GetFileName(file) + " 명령이 실패했어요 (" + p.ExitCode + "): " + output);
                 return output;
             }
         }
