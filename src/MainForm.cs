@@ -50,6 +50,20 @@ namespace PrinterSetup
             Logger.Write("프로그램 시작 " + Application.ProductVersion);
         }
 
+        /// <summary>The compact FTP window (the exe started with /ftp): the FTP screen alone, in a window of its size.</summary>
+        public MainForm(bool ftpOnly)
+        {
+            Text = "MELTATRA FTP Setting";
+            ClientSize = new Size(440, 466);
+            FormBorderStyle = FormBorderStyle.FixedSingle;
+            MaximizeBox = false;
+            StartPosition = FormStartPosition.CenterScreen;
+            BackColor = Color.White;
+            Font = Theme.F(9.5f);
+            Controls.Add(new FtpScanPanel(this, true) { Location = Point.Empty, Size = ClientSize });
+            Logger.Write("FTP 설정 창 시작 " + Application.ProductVersion);
+        }
+
         void AddScreen(Panel bar, string title, Control screen)
         {
             int index = _screens.Count;

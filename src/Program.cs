@@ -10,7 +10,9 @@ namespace PrinterSetup
         {
             Application.EnableVisualStyles();
             Application.SetCompatibleTextRenderingDefault(false);
-            Application.Run(new MainForm());
+            // "/ftp" opens the compact FTP window instead of the whole program.
+            bool ftp = args.Length > 0 && args[0].Equals("/ftp", StringComparison.OrdinalIgnoreCase);
+            Application.Run(ftp ? new MainForm(true) : new MainForm());
         }
     }
 }
