@@ -1,4 +1,5 @@
 using System;
+using Microsoft.Win32;
 
 namespace PrinterSetup
 {
@@ -11,6 +12,25 @@ namespace PrinterSetup
                 if (string.Equals(p, name, StringComparison.OrdinalIgnoreCase)) return true;
             return false;
         }
-        public static string SharePath(string share) { throw new NotImplementedException("Native.SharePath: [E1]"); }
+
+        /// <summary>
+        /// The folder an SMB share of this name points at, or null when there is no such share. The server service keeps
+        /// every share as a value of its Shares key, with a "Path=" line among the value's strings.
+        /// </summary>
+        public static string SharePath(string share)
+        {
+            try
+            {
+                using (RegistryKey key = Registry.LocalMachine.OpenSubKey(@"SYSTEM\CurrentControlSet\Services\LanmanServer\Shares"))
+                {
+                    string[] lines = key == null ? null : key.GetValue(share) as string[];
+                    if (lines != null)
+                        foreach (string line in lines)
+                            if (line.StartsWith("Path=", StringComparison.OrdinalIgnoreCase)) return line.Substring(5);
+                    return null;
+                }
+            }
+            catch (Exception ex) { throw new Exception("이 PC의 공유 정보를 읽지 못했어요: " + ex.Message); }
+        }
     }
 }
