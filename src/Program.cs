@@ -8,6 +8,8 @@ namespace PrinterSetup
         [STAThread]
         static void Main(string[] args)
         {
+            // The IP watch task's run: no window, the log only.
+            if (args.Length > 0 && args[0] == "/watch") { IpWatch.Run(new Logger().Write); return; }
             Application.EnableVisualStyles();
             Application.SetCompatibleTextRenderingDefault(false);
             Application.Run(new MainForm());
