@@ -118,6 +118,7 @@ namespace PrinterSetup.Tests
         }
     }
 
+    [Collection("RegistrationRecord")]
     public class RegistrationRecordTests : IDisposable
     {
         readonly string _dir = Path.Combine(Path.GetTempPath(), "abbr-" + Guid.NewGuid().ToString("N"));
