@@ -134,7 +134,7 @@ namespace PrinterSetup
         // KnownModel comes from here: the maker and model code of the copier families this program's vendor code
         // handles, as they stand in sysDescr / hrDeviceDescr (no one OID carries a bare model name on all of them).
         static readonly Regex Known = new Regex(@"\b(?:SINDOH\s+[A-Z]+\d+\w*|(?:KONICA MINOLTA\s+)?bizhub\s+\w+"
-            + @"|(?:Canon\s+)?(?:iR-ADV\s+\w+|MF\d{3}\w*|GX\d{4})|(?:KYOCERA\s+)?(?:ECOSYS|TASKalfa)\s+\w+"
+            + @"|(?:Canon\s+)?(?:iR-ADV\s+(?:DX\s+)?\w+|MF\d{3}\w*|GX\d{4})|(?:KYOCERA\s+)?(?:ECOSYS|TASKalfa)\s+\w+"
             + @"|(?:FUJIFILM\s+)?Apeos\w*(?:-\w+)?\s+\w+)", RegexOptions.IgnoreCase);
 
         // Printers name their maker or a printing word; routers, NAS boxes and PCs that also answer SNMP do not.

@@ -25,6 +25,7 @@ namespace PrinterSetup.Tests
 
         [Theory]
         [InlineData("KYOCERA Document Solutions Printing System", "ECOSYS M6630cidn", "ECOSYS M6630cidn")]
+        [InlineData("Canon iR-ADV DX C3826 /P", null, "Canon iR-ADV DX C3826")]
         [InlineData("Canon GX7000 series /P", "Canon GX7000 series", "Canon GX7000")]
         [InlineData("FUJIFILM Apeos C3060; System 1.0.5", null, "FUJIFILM Apeos C3060")]
         [InlineData("SINDOH D450", "SINDOH D450", "SINDOH D450")]
