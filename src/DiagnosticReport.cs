@@ -18,9 +18,9 @@ namespace PrinterSetup
 
         public static string Collect(string copier, string feature, string error, string logPath, Action<string> log)
         {
+            // The version looks like an address to the mask, so the header stays outside it.
+            string header = "프로그램: " + typeof(DiagnosticReport).Assembly.GetName().Version + "\r\nOS: " + Environment.OSVersion + (Environment.Is64BitOperatingSystem ? " (64비트)" : " (32비트)") + "\r\n";
             var report = new StringBuilder();
-            report.AppendLine("프로그램: " + typeof(DiagnosticReport).Assembly.GetName().Version);
-            report.AppendLine("OS: " + Environment.OSVersion + (Environment.Is64BitOperatingSystem ? " (64비트)" : " (32비트)"));
             report.AppendLine("기능: " + feature);
             report.AppendLine("오류: " + error);
             report.AppendLine("복합기: " + copier);
@@ -59,7 +59,7 @@ namespace PrinterSetup
             string zip = Path.Combine(desktop, "복합기진단_" + copier.Replace(':', '_') + "_" + DateTime.Now.ToString("yyyyMMdd_HHmmss") + ".zip");
             using (ZipArchive archive = ZipFile.Open(zip, ZipArchiveMode.Create))
             {
-                Add(archive, "report.txt", Mask(report.ToString(), copier));
+                Add(archive, "report.txt", header + Mask(report.ToString(), copier));
                 Add(archive, "web.txt", Mask(pages.ToString(), copier));
                 Add(archive, "log.txt", Mask(logText, copier));
             }

@@ -40,6 +40,7 @@ namespace Devices
         {
             string action = r.Header("soapAction").Trim('"');
             XElement call;
+            if (r.Method == "GET" && r.Path == "/") return HttpResponse.Text("<html><head><title>" + Mib["1.3.6.1.2.1.1.5.0"] + "</title></head><body>Internet Services</body></html>");
             if (r.Method != "POST") return null;
             try { call = XDocument.Parse(r.BodyText, LoadOptions.PreserveWhitespace).Root.Element(XName.Get("Body", Soap)).Elements().First(); }
             catch (Exception) { return Fault("Client", "Malformed SOAP request"); }

@@ -35,6 +35,7 @@ namespace Devices
         {
             lock (_book)
             {
+                if (r.Path == "/") return HttpResponse.Redirect("/wcd/index.html");
                 if (r.Path == "/wcd/index.html")
                 {
                     string id = Guid.NewGuid().ToString("N");

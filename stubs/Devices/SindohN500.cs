@@ -25,6 +25,7 @@ namespace Devices
 
         protected override HttpResponse Handle(HttpRequest r)
         {
+            if (r.Path == "/") return HttpResponse.Text("<html><head><title>" + Model + "</title></head><body><a href=\"/abook.cgi?action=list\">Address Book</a></body></html>");
             if (r.Path != "/abook.cgi") return null;
             lock (_book)
             {
