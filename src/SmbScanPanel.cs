@@ -471,7 +471,7 @@ namespace PrinterSetup
             string copier, name, model0, host, english;
             bool auto, favorite;
             using (CopierPickDialog pick = new CopierPickDialog(share, false, regs.Count > 0 ? regs[0] : "",
-                CopierAbbr.RegisteredName("", share), user, pass))
+                RegName("", share), user, pass))
             {
                 if (pick.ShowDialog(this) != DialogResult.OK) return;
                 copier = pick.CopierIp;
