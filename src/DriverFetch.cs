@@ -9,13 +9,12 @@ namespace PrinterSetup
     /// <summary>
     /// Asks the driver server to prepare a package for a model it has no driver listed for. The server
     /// answers a request id; polling "driver-requests/{id}" shows its state: queued or preparing (wait),
-    /// review (a person must check the model first; wait), ready (the driver is now in the catalog),
-    /// refused.
+    /// review (a person must check the model first), ready (the driver is now in the catalog), refused.
     /// </summary>
     static class DriverFetch
     {
         const int PollMs = 2000;
-        // Beyond this the user is told to come back later; a review usually takes longer than anyone waits.
+        // Beyond this the user is told to come back later.
         static readonly TimeSpan MaxWait = TimeSpan.FromMinutes(5);
 
         public static DriverEntry Prepare(string model, string arch, string server, Action<string> report, Func<bool> cancelled, out Catalog refreshed)
@@ -40,13 +39,12 @@ namespace PrinterSetup
                     refreshed = c;
                     return entry;
                 }
-                bool review = s == "review";
+                // A review takes a person, far longer than anyone waits at this dialog.
+                if (s == "review")
+                    throw new InvalidOperationException("처음 확인하는 모델이라 관리자 검토가 필요해요.\r\n검토가 끝나면 [드라이버 자동 받기 · 설치]를 다시 눌러 주세요.");
                 if (DateTime.Now > until)
-                    throw new TimeoutException(review
-                        ? "처음 확인하는 모델이라 관리자 검토가 필요해요.\r\n검토가 끝나면 [드라이버 자동 받기 · 설치]를 다시 눌러 주세요."
-                        : "NAS가 아직 드라이버를 준비하지 못했어요. 잠시 후 다시 시도해 주세요.");
-                report((review ? "처음 확인하는 모델이라 관리자 검토를 기다리고 있어요." : "NAS에서 " + model + " 드라이버를 준비하고 있어요.")
-                    + " (" + poll + "번째 확인)\r\n[대기 취소]를 누르면 기다리지 않고 닫아요.");
+                    throw new TimeoutException("NAS가 아직 드라이버를 준비하지 못했어요. 잠시 후 다시 시도해 주세요.");
+                report("NAS에서 " + model + " 드라이버를 준비하고 있어요. (" + poll + "번째 확인)\r\n[대기 취소]를 누르면 기다리지 않고 닫아요.");
                 for (int t = 0; t < PollMs; t += 100)
                 {
                     if (cancelled()) return null;

@@ -58,14 +58,27 @@ namespace PrinterSetup.Tests
         }
 
         [Fact]
-        public void AnUnknownModelWaitsForReviewUntilCancelled()
+        public void AnUnknownModelIsLeftForReview()
         {
-            var reports = new List<string>();
             Catalog refreshed;
-            DriverEntry d = DriverFetch.Prepare("ACME Copier 9000", Catalog.MyArch, Server, reports.Add, () => reports.Count >= 2, out refreshed);
-            Assert.Null(d);
-            Assert.Null(refreshed);
-            Assert.Contains("검토", reports[1]);
+            var e = Assert.Throws<InvalidOperationException>(() => DriverFetch.Prepare("ACME Copier 9000", Catalog.MyArch, Server, delegate { }, () => false, out refreshed));
+            Assert.Contains("검토", e.Message);
+        }
+
+        [Fact]
+        public void AWaitingRequestEndsWhenCancelled()
+        {
+            // Its own server, so the GX7000 driver is still being prepared there.
+            var nas = new Devices.DriverServer("127.0.0.22").Start();
+            try
+            {
+                var reports = new List<string>();
+                Catalog refreshed;
+                Assert.Null(DriverFetch.Prepare("Canon GX7000 series", Catalog.MyArch, "http://127.0.0.22/", reports.Add, () => reports.Count >= 1, out refreshed));
+                Assert.Null(refreshed);
+                Assert.Contains("준비하고 있어요", reports[0]);
+            }
+            finally { nas.Stop(); }
         }
 
         [Fact]
