@@ -50,7 +50,7 @@ namespace PrinterSetup
         /// <summary>The first driver (in catalog order) whose pattern matches what the device reported, or null.</summary>
         public DriverEntry Match(DeviceInfo device)
         {
-            string text = (device.KnownModel + " " + device.HrDescr + " " + device.SysDescr).Trim();
+            string text = device.Combined;
             if (text.Length == 0) return null;
             return Drivers.FirstOrDefault(d => d.Fits(text));
         }
