@@ -1,6 +1,4 @@
 using System;
-using System.Diagnostics;
-using System.Globalization;
 using System.IO;
 using System.Security.Principal;
 using System.Text;
@@ -35,18 +33,7 @@ namespace PrinterSetup
                 // schtasks reads the task XML as UTF-16.
                 using (StreamWriter w = new StreamWriter(file, false, Encoding.Unicode)) Definition(Application.ExecutablePath, user).Save(w);
                 // /F replaces the task of this name: running this again leaves one task with the same definition.
-                ProcessStartInfo info = new ProcessStartInfo("schtasks", "/Create /TN \"" + TaskName + "\" /XML \"" + file + "\" /F")
-                {
-                    UseShellExecute = false, CreateNoWindow = true, RedirectStandardOutput = true, RedirectStandardError = true,
-                    StandardOutputEncoding = Encoding.GetEncoding(CultureInfo.CurrentCulture.TextInfo.OEMCodePage),
-                    StandardErrorEncoding = Encoding.GetEncoding(CultureInfo.CurrentCulture.TextInfo.OEMCodePage)
-                };
-                using (Process p = Process.Start(info))
-                {
-                    string output = p.StandardOutput.ReadToEnd() + p.StandardError.ReadToEnd();
-                    p.WaitForExit();
-                    if (p.ExitCode != 0) throw new InvalidOperationException(output.Trim());
-                }
+                ScanCommon.Run("schtasks", "/Create /TN \"" + TaskName + "\" /XML \"" + file + "\" /F");
                 log("IP 자동 변경 작업 등록: " + TaskName + " (로그인·네트워크 연결 때 " + Application.ExecutablePath + " /watch)");
             }
             catch (Exception ex) { log("IP 자동 변경 작업을 등록하지 못했어요: " + ex.Message); }
