@@ -84,26 +84,7 @@ namespace PrinterSetup
         // Download, extract, install (waiting for the installer), then open the installed tool.
         static string Install(Action<string> report, Action<string> log)
         {
-            const string file = "tools/canon_toolbox.zip";
-            string temp = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "MELTATRASetup", "tools", "canon_toolbox");
-            Directory.CreateDirectory(temp);
-            string zip = Path.Combine(temp, "canon_toolbox.zip"), err = "설정된 드라이버 서버가 없어요.";
-            bool ok = false;
-            foreach (string baseUrl in Settings.ServerUrls)
-            {
-                try { Downloader.DownloadFile(baseUrl, file, zip, null); ok = true; break; }
-                catch (Exception e) { err = e.Message; }
-            }
-            if (!ok) throw new Exception("캐논 도구를 받지 못했어요.\r\n고객센터(" + Settings.Phone + ")로 연락 주세요. (" + file + " : " + err + ")");
-            string dir = Path.Combine(temp, "files");
-            if (Directory.Exists(dir)) Directory.Delete(dir, true);
-            Printing.SafeExtract(zip, dir);
-            string setup = null;
-            foreach (string f in Directory.GetFiles(dir, "*.*", SearchOption.AllDirectories))
-                if (f.EndsWith(".exe", StringComparison.OrdinalIgnoreCase) || f.EndsWith(".msi", StringComparison.OrdinalIgnoreCase))
-                    if (setup == null || Path.GetFileName(f).Equals("setup.exe", StringComparison.OrdinalIgnoreCase)) setup = f;
-            if (setup == null) throw new Exception("받은 파일 안에서 캐논 도구 설치 파일을 찾지 못했어요.");
-
+            string setup = Downloader.Tool("canon_toolbox", "캐논 도구");
             report("캐논 도구 설치 프로그램이 끝날 때까지 기다리는 중...\r\n설치 창의 안내에 따라 설치를 마쳐 주세요.");
             log("캐논 GX7000 도구 설치 실행: " + Path.GetFileName(setup));
             try

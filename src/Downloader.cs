@@ -43,6 +43,32 @@ namespace PrinterSetup
             }
         }
 
+        /// <summary>
+        /// A vendor tool from the driver server: tools/&lt;name&gt;.zip from the first server that has it, unpacked under
+        /// the per-user tools folder. Answers its installer: setup.exe, else the first .exe or .msi.
+        /// </summary>
+        internal static string Tool(string name, string title)
+        {
+            string file = "tools/" + name + ".zip";
+            string temp = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "MELTATRASetup", "tools", name);
+            string zip = Path.Combine(temp, name + ".zip"), dir = Path.Combine(temp, "files");
+            Directory.CreateDirectory(temp);
+            string error = "드라이버 서버 주소가 설정돼 있지 않아요.";
+            bool ok = false;
+            foreach (string server in Settings.ServerUrls)
+            {
+                try { DownloadFile(server, file, zip, null); ok = true; break; }
+                catch (Exception ex) { error = ex.Message; }
+            }
+            if (!ok) throw new Exception(title + "를 받지 못했어요. 고객센터(" + Settings.Phone + ")로 연락 주세요.\r\n(" + file + " : " + error + ")");
+            if (Directory.Exists(dir)) Directory.Delete(dir, true);
+            Printing.SafeExtract(zip, dir);
+            string[] all = Directory.GetFiles(dir, "*.*", SearchOption.AllDirectories);
+            foreach (string f in all) if (Path.GetFileName(f).Equals("setup.exe", StringComparison.OrdinalIgnoreCase)) return f;
+            foreach (string f in all) if (f.EndsWith(".exe", StringComparison.OrdinalIgnoreCase) || f.EndsWith(".msi", StringComparison.OrdinalIgnoreCase)) return f;
+            throw new Exception("받은 파일 안에서 " + title + " 설치 프로그램을 찾지 못했어요.");
+        }
+
         /// <summary>GET (form null) or POST of a form, answering the body as text.</summary>
         internal static string Text(string url, string form)
         {
