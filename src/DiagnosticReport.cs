@@ -141,6 +141,9 @@ namespace PrinterSetup
             s = Regex.Replace(s, "(암호|비밀번호|PIN)(\\s*[:=]?\\s*)[^\\s,)]+", "$1$2[암호]");
             s = Regex.Replace(s, "[A-Za-z0-9._%+-]+@[A-Za-z0-9-]+(\\.[A-Za-z0-9-]+)+", "[이메일]");
             s = Regex.Replace(s, "(이름|계정)(\\s*[:=]?\\s*)\\[?[^\\s,)\\]]+\\]?", "$1$2[가림]");
+            // Address-book names are logged in brackets, and by the GX7000 as "NN번 name → email"; the tokens above and the copier stay.
+            s = Regex.Replace(s, "\\[([^\\[\\]\\r\\n]+)\\]", m => Array.IndexOf(new[] { "암호", "이메일", "가림", copier }, m.Groups[1].Value) >= 0 ? m.Value : "[가림]");
+            s = Regex.Replace(s, "(\\d번 )[^\\[\\r\\n→]+ → ", "$1[가림] → ");
             // A folder name may hold spaces; the last part of the path may not, so the sentence after it survives.
             s = Regex.Replace(s, "\\\\\\\\[^\\s,)\"']+|\\b[A-Za-z]:\\\\(?:[^\\\\\\r\\n,)\"']*\\\\)*[^\\\\\\s,)\"']*", "[경로]");
             s = Regex.Replace(s, "\\b\\d{1,3}\\.\\d{1,3}\\.\\d{1,3}\\.\\d{1,3}\\b", m => m.Value == copier ? m.Value : "[주소]");
