@@ -333,9 +333,8 @@ namespace PrinterSetup
                 if (book == null) return "이 복합기는 원격 연결 확인을 지원하지 않아요. 실제 스캔으로 확인해 주세요.";
                 if (!book.IsD) return ActualScanRequired;
                 List<Abbr> mine = book.Read().FindAll(a => a.Mode == "smb" && a.User.Equals(user, StringComparison.OrdinalIgnoreCase));
-                Abbr entry = mine.Find(a => a.Host == pcIp || a.Host.Equals(Environment.MachineName, StringComparison.OrdinalIgnoreCase))
-                    ?? mine.FirstOrDefault();
-                if (entry == null) return "복합기 주소록에 스캔 계정 " + user + " 의 SMB 항목이 없어요. [복합기 주소록에 등록]을 해 주세요.";
+                Abbr entry = mine.Find(a => a.Host == pcIp || a.Host.Equals(Environment.MachineName, StringComparison.OrdinalIgnoreCase));
+                if (entry == null) return "복합기 주소록에 이 PC(" + pcIp + ")를 가리키는 스캔 계정 " + user + " 의 SMB 항목이 없어요. [복합기 주소록에 등록]을 해 주세요.";
                 storedHost = entry.Host;
                 log("  복합기(" + copier + ") 주소록 " + entry.No + "번 [" + entry.Name + "] 연결 테스트 (\\\\" + entry.Host + "\\" + entry.Path + ")");
                 string refused = book.Test(entry.No);

@@ -57,6 +57,14 @@ namespace PrinterSetup.Tests
         }
 
         [Fact]
+        public void SmbCheckDoesNotTestAnotherPcsEntry()
+        {
+            CopierAbbr.RegisterSmb(Ip, "OTHER", "127.0.0.2", "scan", "scan", "pw", Log, true);
+            string stored;
+            Assert.Contains("SMB 항목이 없어요", CopierAbbr.SmbCheck(Ip, "127.0.0.1", "scan", "pw", Log, out stored));
+        }
+
+        [Fact]
         public void HostUpdateOnlyMovesAnEntryStillHoldingTheOldHostAndFolder()
         {
             CopierAbbr.RegisterSmb(Ip, "PC", "PC-OLD", "scan", "scan", "pw", Log, true);
