@@ -12,7 +12,7 @@ namespace PrinterSetup
             ScanShare.Step("저장 폴더를 만들거나 권한을 주지 못했어요", log, delegate { ScanCommon.PrepareFolder(r.Path, user, log); });
             ScanShare.Step("Windows FTP 서버를 설치하지 못했어요", log, delegate
             {
-                if (System.IO.File.Exists(FtpServerManager.AppCmd)) return;
+                if (FtpServerManager.Installed) return;
                 log("Windows 기능 설치: IIS FTP 서버");
                 // 3010: installed, a restart finishes it.
                 ScanCommon.Run("dism", "/online /enable-feature /featurename:IIS-FTPSvc /all /norestart", 3010);

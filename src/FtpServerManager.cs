@@ -12,6 +12,9 @@ namespace PrinterSetup
     {
         const string Site = "MELTATRA FTP", Service = "ftpsvc";
 
+        /// <summary>Whether the FTP service itself is installed; appcmd alone comes with any IIS.</summary>
+        internal static bool Installed { get { return ServiceController.GetServices().Any(s => s.ServiceName.Equals(Service, StringComparison.OrdinalIgnoreCase)); } }
+
         internal static string AppCmd { get { return Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.System), "inetsrv", "appcmd.exe"); } }
 
         /// <summary>The site writes its W3C logs here (under a FTPSVC&lt;id&gt; folder), next to the saved FTP settings.</summary>

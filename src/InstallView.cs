@@ -198,7 +198,7 @@ namespace PrinterSetup {
       dDir.SelectedIndexChanged += delegate {
         if (_loading || _cur == null) return;
         _cur.ShortEdge = dDir.SelectedIndex == 1;
-        UpdateAutoName(); RebuildDefault();
+        UpdateAutoName(); dSummary.Text = _cur.Summary(); RebuildDefault();
       };
       detailBody.Controls.Add(dDir);
 
