@@ -111,8 +111,9 @@ namespace PrinterSetup
         internal static List<Entry> List(GxSession session)
         {
             var list = new List<Entry>();
-            // Stops once the page covers ADD_TOTAL_NUM, e.g. total 25 stops after start 21 (31 >
-            // 25). If the total is unreadable, all 10 pages are read.
+            // Stops once the page reaches past ADD_TOTAL_NUM, e.g. total 25 stops after start 21 (30 >
+            // 25) and total 10 after start 11, so a free slot is read. If the total is unreadable,
+            // all 10 pages are read.
             for (int start = 1; start <= Slots; start += 10)
             {
                 string result = session.Post("get_mail_address_book.cgi",
@@ -121,7 +122,7 @@ namespace PrinterSetup
                     throw new Exception("복합기 주소록을 읽지 못했어요. (" + Tag(result, "RESULT") + ")");
                 list.AddRange(ParseList(result));
                 int total;
-                if (int.TryParse(Tag(result, "ADD_TOTAL_NUM"), out total) && start + 10 > total) break;
+                if (int.TryParse(Tag(result, "ADD_TOTAL_NUM"), out total) && start + 9 > total) break;
             }
             // An empty result is treated as a failed read, not an empty book, since empty slots
             // still appear as NO_DATA.

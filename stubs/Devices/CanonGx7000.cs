@@ -1,11 +1,13 @@
 // Stand-in for a Canon GX7000 series inkjet (not a real device): its remote UI over https only, with
 // its own self-signed certificate made at start (openssl), the administrator login (password sent as
-// a SHA-256 hex digest), the e-mail address book CGIs (100 slots) that CanonGxAddressBook.cs drives,
-// and the serial number over SNMP (prtGeneralSerialNumber) that CanonGxSmb reads.
+// a SHA-256 hex digest), the e-mail address book CGIs (100 slots, paged with the registered entries
+// first) that CanonGxAddressBook.cs drives, and the serial number over SNMP (prtGeneralSerialNumber)
+// that CanonGxSmb reads.
 using System;
 using System.Collections.Generic;
 using System.Diagnostics;
 using System.IO;
+using System.Linq;
 using System.Net;
 using System.Security.Cryptography;
 using System.Security.Cryptography.X509Certificates;
@@ -84,9 +86,13 @@ namespace Devices
                 switch (request.Path)
                 {
                     case "/rui/get_mail_address_book.cgi":
-                        var list = new StringBuilder("<RESULT>RW_OK</RESULT><ADD_TOTAL_NUM>100</ADD_TOTAL_NUM>");
-                        for (int n = number, i = 1; n <= 100 && i <= 10; n++, i++)
+                        // Listed by number, registered entries first and then the free slots; the total
+                        // counts the registered ones.
+                        var list = new StringBuilder("<RESULT>RW_OK</RESULT><ADD_TOTAL_NUM>" + Book.Count + "</ADD_TOTAL_NUM>");
+                        int i = 0;
+                        foreach (int n in Enumerable.Range(1, 100).OrderBy(s => !Book.ContainsKey(s)).Skip(number - 1).Take(10))
                         {
+                            i++;
                             KeyValuePair<string, string> e;
                             bool used = Book.TryGetValue(n, out e);
                             list.Append("<ADDRESS_LIST_" + i + "><ADD_NUMBER>" + n + "</ADD_NUMBER><ADD_NAME>" + (used ? ToMpss(e.Key) : "") +

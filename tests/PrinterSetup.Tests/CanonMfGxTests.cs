@@ -82,6 +82,14 @@ namespace PrinterSetup.Tests
             Assert.Contains("36번", ex.Message);
             Assert.Single(_device.Book);
         }
+
+        [Fact]
+        public void TenEntriesFillingTheFirstPageLeaveSlotElevenFree()
+        {
+            for (int n = 1; n <= 10; n++) _device.Book[n] = new KeyValuePair<string, string>("PC" + n, "pc" + n + "@example.com");
+            Assert.Equal("캐논 GX7000 이메일 10번", CanonGxAddressBook.RegisterEmail(Ip, "Scan PC", "scan.pc@example.com", "", _log.Add));
+            Assert.Equal("Scan PC", _device.Book[11].Key);
+        }
     }
 
     [Collection("DeviceCertificateTrust")]
