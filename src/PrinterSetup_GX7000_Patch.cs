@@ -316,6 +316,8 @@ internal sealed class CanonQutConnection : IDisposable {
             Process[] owned = Process.GetProcessesByName("cnqtbapp");
             if (owned.Length > 1) throw new IOException("QUT가 여러 개 실행 중입니다. 하나만 남기고 다시 진행해 주세요.");
             result.qut = owned.Length == 1 ? owned[0] : Process.Start(new ProcessStartInfo(installed) { UseShellExecute = true, WindowStyle = ProcessWindowStyle.Minimized, WorkingDirectory = Path.GetDirectoryName(installed) });
+            // A process started just now lists its modules only once it has come up.
+            if (owned.Length == 0 && result.qut != null) result.qut.WaitForInputIdle(45000);
             // The running process must come from the installed path. An instance already running
             // from elsewhere is refused, not driven.
             if (result.qut == null || !Path.GetFullPath(result.qut.MainModule.FileName).Equals(Path.GetFullPath(installed), StringComparison.OrdinalIgnoreCase)) throw new IOException("공식 QUT 실행 경로를 확인하지 못했습니다.");
@@ -373,6 +375,7 @@ internal sealed class CanonQutConnection : IDisposable {
             // More than one instance of the folder tool makes it impossible to tell which one was
             // launched here, so this aborts.
             result.Folder = Wait(() => { Process[] tools = Process.GetProcessesByName("cnfsuapp"); if (tools.Length > 1) throw new IOException("캐논 폴더 설정 도구가 여러 개 실행되어 중단했어요."); return tools.Length == 1 ? tools[0] : null; }, "QUT에서 폴더 설정 도구를 시작하지 못했어요.");
+            result.Folder.WaitForInputIdle(45000);
             string expected = Path.Combine(Path.GetDirectoryName(installed), "Folder Setting Utility\\cnfsuapp.exe");
             if (!Path.GetFullPath(result.Folder.MainModule.FileName).Equals(Path.GetFullPath(expected), StringComparison.OrdinalIgnoreCase)) throw new IOException("QUT가 시작한 폴더 도구 경로를 확인하지 못했어요.");
             return result;
@@ -395,6 +398,7 @@ internal sealed class CanonQutConnection : IDisposable {
     }
     public void Dispose() {
         StopHiding();
+        if (Folder != null) Folder.Dispose();
         if (qut != null) {
             // On success the windows are minimized rather than left hidden, so the utility stays
             // reachable from the taskbar.
