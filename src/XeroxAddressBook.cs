@@ -108,7 +108,7 @@ namespace PrinterSetup
                 XeroxContact v = saved.Count == 1 ? saved[0] : null;
                 if (v == null || v.Type != type || !v.Address.Equals(host, StringComparison.OrdinalIgnoreCase) ||
                         v.UserName != user || v.Volume != volume || v.Path != path || v.Favorite != favorite ||
-                        v.Port != port.ToString() || (pass.Length > 0 && !v.PasswordSaved))
+                        v.Port != port.ToString() || ((pass ?? "").Length > 0 && !v.PasswordSaved))
                     throw new Exception("복합기에 저장된 값이 요청과 달라요. 복합기 주소록 [" + name + "] 을 확인해 주세요.");
                 log("  후지필름(제록스) 주소록 " + type + " 등록 완료: " + name + " → " +
                     (type == "SMB" ? "\\\\" + host + "\\" + volume : "ftp://" + host + (port > 0 ? ":" + port : "") + path));
@@ -186,8 +186,8 @@ namespace PrinterSetup
                 HttpWebResponse hr = e.Response as HttpWebResponse;
                 // AddContact is never retried, because a second attempt after a server error could
                 // store the contact twice. Other calls get one retry after 1.5 seconds, and only
-                // for HTTP 500.
-                if (hr == null || hr.StatusCode != HttpStatusCode.InternalServerError || action.EndsWith("#AddContact")) throw;
+                // for HTTP 500. The error response is released either way.
+                using (e.Response) if (hr == null || hr.StatusCode != HttpStatusCode.InternalServerError || action.EndsWith("#AddContact")) throw;
                 Thread.Sleep(1500);
                 return SoapOnce(ip, path, action, body);
             }

@@ -24,6 +24,8 @@ namespace PrinterSetup.Tests
             var e = Assert.Throws<InvalidOperationException>(() =>
                 XeroxAddressBook.RegisterSmb(Ip, "스캔 PC", "PC02", "Scan", "scan", "pw", false, s => { }));
             Assert.Contains("이미 있어요", e.Message);
+            // An empty password may also come as null.
+            Assert.Equal("후지필름(제록스) SMB", XeroxAddressBook.RegisterSmb(Ip, "암호 없는 PC", "PC03", "Scan", "scan", null, false, s => { }));
         }
 
         [Fact]
