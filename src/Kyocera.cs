@@ -204,9 +204,9 @@ namespace PrinterSetup
         public void Dispose()
         {
             if (socket != null) { try { Call("Browser.close", new { }); } catch { } socket.Dispose(); socket = null; }
-            // Waits up to 3 s for the browser to exit so its profile files are free before the
-            // folder is deleted.
-            if (browser != null) { try { browser.WaitForExit(3000); } catch { } browser.Dispose(); }
+            // Waits up to 3 s for the browser to exit, and ends it when it did not, as after a
+            // failed Open, so its profile files are free before the folder is deleted.
+            if (browser != null) { try { if (!browser.WaitForExit(3000)) { browser.Kill(); browser.WaitForExit(3000); } } catch { } browser.Dispose(); }
             // Deletes only a temp folder with this prefix, so a wrong profile value cannot remove
             // other directories.
             if (profile != null && profile.StartsWith(Path.Combine(Path.GetTempPath(), "MELTATRA-AddressBook-"), StringComparison.OrdinalIgnoreCase)) { try { Directory.Delete(profile, true); } catch { } }
