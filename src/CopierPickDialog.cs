@@ -230,7 +230,7 @@ namespace PrinterSetup
                         if (KyoceraAddressBook.IsSupported(Model))
                         {
                             KyoceraAddressBook.ValidateFtp(CopierIp, EntryName, SelectedHost,
-                                _ftpPort, _share, scanUser, scanPassword);
+                                _ftpPort, _share, scanUser, scanPassword, EnglishName);
                             KyoceraAddressBook.Validate(CopierIp, EntryName, EnglishName,
                                 SelectedHost, "scan", "scan", scanPassword);
                         }

@@ -195,17 +195,17 @@ if(names.some(function(n){return n===null;})||names.length!==(meta.Total===0?0:m
         var f=new Dictionary<string,string>{{"arg07_Name",name},{"arg25_furi",english},{"arg09_SMBAddress",host},{"arg38","445"},{"arg10_SMBPathName",share},{"arg11_SMBLoginName",user},{"SMBPassword",pass}};
         return RegisterFields(browser,ip,name,f,"SMBPassword",new[]{"arg08_Email","arg13_FTPAddress","arg17_FAXNumber"},log,preferHttps);
     }
-    internal static void ValidateFtp(string ip,string name,string host,int port,string path,string user,string pass){
-        Validate(ip,name,EnglishName(name),host,"scan","scan",pass);
+    internal static void ValidateFtp(string ip,string name,string host,int port,string path,string user,string pass,string english=null){
+        Validate(ip,name,english??EnglishName(name),host,"scan","scan",pass);
         if(port<1||port>65535||string.IsNullOrEmpty(path)||path.Length>128||!path.StartsWith("/")||path.Contains("..")||path.IndexOfAny(new[]{'\\','\r','\n','\0'})>=0)throw new ArgumentException("FTP 포트와 서버 기준 경로를 확인해 주세요. 예: / 또는 /scan");
         if(string.IsNullOrWhiteSpace(user)||user.Length>64||Regex.IsMatch(user,"[\\x00-\\x1f]")||pass.Length>64)throw new ArgumentException("교세라 FTP 계정과 비밀번호는 64자 이내로 입력해 주세요.");
     }
     public static string RegisterFtp(string ip,string name,string host,int port,string path,string user,string pass,Action<string> log,bool preferHttps=false,string english=null){
-        ValidateFtp(ip,name,host,port,path,user,pass);
+        ValidateFtp(ip,name,host,port,path,user,pass,english);
         using(KyoceraBrowser browser=new KyoceraBrowser(false,log))return RegisterFtp(browser,ip,name,host,port,path,user,pass,log,preferHttps,english);
     }
     internal static string RegisterFtp(IKyoceraBrowser browser,string ip,string name,string host,int port,string path,string user,string pass,Action<string> log,bool preferHttps=false,string english=null){
-        ValidateFtp(ip,name,host,port,path,user,pass);
+        ValidateFtp(ip,name,host,port,path,user,pass,english);
         // Validate is run again on the English name actually used, because a caller-supplied
         // english may differ from the generated one.
         string fn=english??EnglishName(name);Validate(ip,name,fn,host,"scan","scan",pass);
@@ -234,7 +234,7 @@ if(names.some(function(n){return n===null;})||names.length!==(meta.Total===0?0:m
         // Location points to https. If there is no HTTP response at all, a connection to port 443
         // within 3 s is used as the answer.
         try{var request=(HttpWebRequest)WebRequest.Create("http://"+ip+"/");request.AllowAutoRedirect=false;request.Proxy=null;request.Timeout=5000;using(var response=(HttpWebResponse)request.GetResponse())return(response.Headers["Location"]??"").StartsWith("https://",StringComparison.OrdinalIgnoreCase);}
-        catch(WebException e){var response=e.Response as HttpWebResponse;if(response!=null)return(response.Headers["Location"]??"").StartsWith("https://",StringComparison.OrdinalIgnoreCase);using(var client=new TcpClient())return client.ConnectAsync(ip,443).Wait(3000)&&client.Connected;}
+        catch(WebException e){using(var response=e.Response as HttpWebResponse)if(response!=null)return(response.Headers["Location"]??"").StartsWith("https://",StringComparison.OrdinalIgnoreCase);using(var client=new TcpClient())try{return client.ConnectAsync(ip,443).Wait(3000)&&client.Connected;}catch(AggregateException){return false;}}
     }
     static string OpenAddressBook(IKyoceraBrowser browser,string ip,bool preferHttps,out string origin){
         origin=(preferHttps?"https://":"http://")+ip;browser.Open(origin+"/");origin=DeviceOrigin(browser,ip);
