@@ -227,7 +227,7 @@ namespace PrinterSetup {
             // Confirmed values are stored only on success. On failure _path is reset to null, so
             // Ready() blocks registration and testing.
             _path = path; _user = user; _pass = pass; _port = port; _root = root; _host = host;
-            txtRoot.Text = root;
+            txtPath.Text = path; txtPort.Text = port.ToString(); txtRoot.Text = root;
             stepFolder.Set(2, "교세라 No.001 등록·FTP 저장 위치 확인 정상");
           }
           else { _path = null; stepFolder.Set(3, error); }
@@ -354,6 +354,7 @@ namespace PrinterSetup {
         }
         catch (Exception ex) { error = ex.Message; _shell.Logger.Write("FTP 설정 실패: " + error); }
         _shell.UI(delegate {
+          if (IsDisposed) return;
           if (error == null) {
             // The root is always "/" in MELTATRA mode. The host is the first local IP, and the
             // address dialog may later replace it.
@@ -397,6 +398,7 @@ namespace PrinterSetup {
           if (error == null) { if (sindohD || kyocera) { CopierAbbr.TryRememberFtp(copier, host, _root, name, kyocera ? "ftp-kyocera" : "ftp"); IpWatchInstaller.Install(_shell.Logger.Write); } }
           _shell.Logger.Write(error == null ? "FTP 원터치 등록 확인: " + copier + ", 이름 " + name : "FTP 주소록 등록 실패: " + error);
           _shell.UI(delegate {
+            if (IsDisposed) return;
             if (error == null) { _host = host; stepAbbr.Set(2, result + " [" + name + "] 등록 완료\r\n받을 PC: " + host + ", 포트: " + _port + ", 경로: " + _root); stepTest.Set(0, "[연결 테스트]로 PC FTP 서버를 확인하고 실제 스캔해 주세요."); }
             else stepAbbr.Set(3, error);
             SetBusy(false);
@@ -411,7 +413,7 @@ namespace PrinterSetup {
       new Thread(delegate () {
         string error = FtpConnectionTest.Check(_host, _port, _path, _user, _pass, _root);
         _shell.Logger.Write("FTP 연결 테스트: " + (error ?? "PC FTP 로그인·저장 위치 확인 정상"));
-        _shell.UI(delegate { stepTest.Set(error == null ? 2 : 3, error ?? "이 PC의 FTP 로그인·파일 쓰기·저장 위치 정상.\r\n실제 스캔 파일을 받았다면 추가 확인은 필요 없어요."); SetBusy(false); });
+        _shell.UI(delegate { if (IsDisposed) return; stepTest.Set(error == null ? 2 : 3, error ?? "이 PC의 FTP 로그인·파일 쓰기·저장 위치 정상.\r\n실제 스캔 파일을 받았다면 추가 확인은 필요 없어요."); SetBusy(false); });
       }) { IsBackground = true }.Start();
     }
   }
