@@ -264,7 +264,7 @@ namespace PrinterSetup
         {
             var key = Cur[1]; var brand = Cur[0];
             var file = "tools/box_" + key + ".zip";
-            btnTool.Enabled = false; btnTool.Text = "박스 유틸리티 받는 중...";
+            btnTool.Enabled = cboBrand.Enabled = false; btnTool.Text = "박스 유틸리티 받는 중...";
             var th = new Thread(() =>
             {
                 string err = null, exe = null;
@@ -293,7 +293,7 @@ namespace PrinterSetup
                 catch (Exception ex) { err = ex.Message; }
                 _shell.UI(delegate
                 {
-                    btnTool.Text = "박스 유틸리티 설치·실행"; btnTool.Enabled = true;
+                    btnTool.Text = "박스 유틸리티 설치·실행"; btnTool.Enabled = Cur[1] != "hp"; cboBrand.Enabled = true;
                     if (err != null) { MessageBox.Show(this, err, "박스 유틸리티"); return; }
                     try
                     {
