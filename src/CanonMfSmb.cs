@@ -57,7 +57,8 @@ namespace PrinterSetup
             string body = BuildBody(detail, target.Number, update, name, host, share, user, password);
             string save = update ? "/cgi/a_file_edit.cgi" : "/cgi/a_file_regist.cgi";
             log("  MF756 즐겨찾기 " + target.Number.ToString("00") + "번 " + (update ? "수정" : "신규 등록") + " · SMB 암호 함께 저장 중");
-            try { session.Post(new Uri(home, save), body); }
+            bool answered = false;
+            try { session.Post(new Uri(home, save), body); answered = true; }
             catch { log("  저장 응답을 받지 못했어요. 다시 보내지 않고 저장된 값을 확인합니다."); }
             // Saving must not rely on the non-idempotent POST response alone: verify a newly found
             // empty number or the original file entry through the immediately following GETs.
@@ -71,8 +72,8 @@ namespace PrinterSetup
                 detail = Navigate(session, home, list, target.Number);
                 // The entry must open as a file (SMB) property page and show the same name, host,
                 // folder and user. The password is checked only as being set, because its value is
-                // never shown.
-                if (session.LastUri.AbsolutePath != "/a_file_prop.html" || !VerifyDetail(detail, name, host, share, user)) throw new Exception();
+                // never shown, so an update whose save got no answer stays unconfirmed.
+                if (session.LastUri.AbsolutePath != "/a_file_prop.html" || !VerifyDetail(detail, name, host, share, user) || (update && !answered)) throw new Exception();
             }
             catch { throw new InvalidOperationException("MF756 저장 결과를 확인하지 못했어요. 완료로 처리하지 않았어요. 즐겨찾기 " + target.Number.ToString("00") + "번의 주소·암호 설정을 복합기에서 확인해 주세요."); }
             log("  MF756 즐겨찾기 " + target.Number.ToString("00") + "번 " + (update ? "기존 수신인 수정" : "신규 등록") + " 완료 (PC·폴더·계정·비밀번호 설정 확인)");
