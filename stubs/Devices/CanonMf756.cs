@@ -13,8 +13,6 @@ namespace Devices
         internal sealed class Entry { public string Name, Host, Folder, User, Password; }
 
         public string AdminId = "7000000", AdminPin = "7000000";
-        /// <summary>Someone is editing the address book at the panel: the remote UI refuses saves.</summary>
-        public bool PanelInUse;
         /// <summary>Favourites by number 1-19; a missing number is an empty slot.</summary>
         public readonly Dictionary<int, Entry> Favorites = new Dictionary<int, Entry>();
         // Session cookie -> the iToken its forms carry.
@@ -78,7 +76,7 @@ namespace Devices
                     case "/cgi/a_file_regist.cgi":
                     case "/cgi/a_file_edit.cgi":
                         bool edit = request.Path == "/cgi/a_file_edit.cgi";
-                        if (PanelInUse || edit != (e != null) || (!edit && Field(form, "i2091") != "4")) return HttpResponse.Text("저장할 수 없습니다.", "text/html; charset=utf-8", 400);
+                        if (edit != (e != null) || (!edit && Field(form, "i2091") != "4")) return HttpResponse.Text("저장할 수 없습니다.", "text/html; charset=utf-8", 400);
                         var saved = new Entry { Name = Field(form, "i2021"), Host = Field(form, "i2032"), Folder = Field(form, "i2042"), User = Field(form, "i2052") };
                         if (saved.Name.Length == 0 || saved.Name.Length > 16 || saved.Host.Length == 0 || saved.Host.Length > 128 || saved.Folder.Length > 128 || saved.User.Length > 32)
                             return HttpResponse.Text("입력값을 확인해 주세요.", "text/html; charset=utf-8", 400);

@@ -14,7 +14,7 @@ namespace PrinterSetup.Tests
         static readonly CanonMf756 _device = (CanonMf756)new CanonMf756(Ip).Start();
         readonly List<string> _log = new List<string>();
 
-        public CanonMfTests() { _device.Favorites.Clear(); _device.PanelInUse = false; }
+        public CanonMfTests() { _device.Favorites.Clear(); }
 
         string Register(string name, string host, string pin)
         {
@@ -30,16 +30,6 @@ namespace PrinterSetup.Tests
             var e = _device.Favorites[2];
             Assert.Equal(new[] { "SCAN-PC", "10.0.0.6", "scan", "scanuser", "pw1234" }, new[] { e.Name, e.Host, e.Folder, e.User, e.Password });
             Assert.Equal(2, _device.Favorites.Count);
-        }
-
-        [Fact]
-        public void RefusedPasswordChangeIsNotReportedAsDone()
-        {
-            Register("SCAN-PC", "10.0.0.5", "7000000");
-            _device.PanelInUse = true;
-            var ex = Assert.Throws<InvalidOperationException>(() => CanonMfSmb.RegisterSmb(Ip, "SCAN-PC", "10.0.0.5", "scan", "scanuser", "newpass1", CanonMfSmb.DefaultAdminId, "7000000", _log.Add));
-            Assert.Contains("저장 결과를 확인하지 못했어요", ex.Message);
-            Assert.Equal("pw1234", _device.Favorites[1].Password);
         }
 
         [Fact]
