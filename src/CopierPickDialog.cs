@@ -231,8 +231,6 @@ namespace PrinterSetup
                         {
                             KyoceraAddressBook.ValidateFtp(CopierIp, EntryName, SelectedHost,
                                 _ftpPort, _share, scanUser, scanPassword, EnglishName);
-                            KyoceraAddressBook.Validate(CopierIp, EntryName, EnglishName,
-                                SelectedHost, "scan", "scan", scanPassword);
                         }
                         else if (FtpAddressDialog.IsN500Model(Model) || CopierAbbr.IsSindohDModel(Model))
                         {

@@ -206,9 +206,7 @@ if(names.some(function(n){return n===null;})||names.length!==(meta.Total===0?0:m
     }
     internal static string RegisterFtp(IKyoceraBrowser browser,string ip,string name,string host,int port,string path,string user,string pass,Action<string> log,bool preferHttps=false,string english=null){
         ValidateFtp(ip,name,host,port,path,user,pass,english);
-        // Validate is run again on the English name actually used: the caller's english, or the
-        // one generated from the name.
-        string fn=english??EnglishName(name);Validate(ip,name,fn,host,"scan","scan",pass);
+        string fn=english??EnglishName(name);
         var f=new Dictionary<string,string> { { "arg07_Name",name},{"arg25_furi",fn},{"arg13_FTPAddress",host},{"arg39",port.ToString(CultureInfo.InvariantCulture)},{"arg14_FTPPathName",path},{"arg15_FTPLoginName",user},{"FTPPassword",pass}};
         return RegisterFields(browser,ip,name,f,"FTPPassword",new[]{"arg08_Email","arg09_SMBAddress","arg17_FAXNumber"},log,preferHttps);
     }
