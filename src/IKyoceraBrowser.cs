@@ -13,18 +13,4 @@ namespace PrinterSetup
     /// </summary>
     internal interface IKyoceraBrowser { void Open(string address); string Evaluate(string script); }
     internal interface IKyoceraPointer { void Click(string coordinates); }
-
-    /// <summary>
-    /// Open returns the handle that the other members take, and Close releases it.
-    /// </summary>
-    internal interface IPrintDefaults
-    {
-        IntPtr Open(string name);
-        void Close(IntPtr handle);
-        int Size(IntPtr handle, string name);
-        int Load(IntPtr handle, string name, IntPtr output);
-        int Merge(IntPtr handle, string name, IntPtr output, IntPtr input);
-        void Save(IntPtr handle, uint level, IntPtr mode);
-        byte[] Read(IntPtr handle, uint level);
-    }
 }
