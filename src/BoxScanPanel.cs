@@ -2,16 +2,13 @@ using System;
 using System.Collections.Generic;
 using System.Diagnostics;
 using System.IO;
-using System.IO.Compression;
 using System.Net;
 using System.Net.Sockets;
-using System.Security.Cryptography;
 using System.Text.RegularExpressions;
 using System.Threading;
 using System.Drawing;
 using System.Windows.Forms;
 using System.Management;
-using System.Web.Script.Serialization;
 
 namespace PrinterSetup
 {

@@ -1,5 +1,3 @@
-using System;
-
 namespace PrinterSetup
 {
     /// <summary>The compatibility models' check, run before anything on the PC changes.</summary>

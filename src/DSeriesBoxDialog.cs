@@ -1,17 +1,5 @@
 using System;
 using System.Drawing;
-using System.Drawing.Drawing2D;
-using System.Drawing.Printing;
-using System.DirectoryServices.AccountManagement;
-using System.IO.Compression;
-using System.Management;
-using System.Net.Mail;
-using System.Net.NetworkInformation;
-using System.Net.Security;
-using System.Net.Sockets;
-using System.Security.AccessControl;
-using System.Security.Principal;
-using System.ServiceProcess;
 using System.Windows.Forms;
 
 namespace PrinterSetup

@@ -1,10 +1,3 @@
-using System;
-using System.Drawing;
-using System.IO.Compression;
-using System.Web.Script.Serialization;
-using System.Windows.Forms;
-using Microsoft.Win32;
-
 namespace PrinterSetup
 {
     /// <summary>
