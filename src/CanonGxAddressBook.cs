@@ -157,7 +157,7 @@ namespace PrinterSetup
     internal sealed class GxSession
     {
         private readonly string _base;
-        private readonly System.Net.CookieContainer _jar = new System.Net.CookieContainer();
+        private readonly CookieContainer _jar = new CookieContainer();
         private readonly DeviceCertificateTrust.Approval _approval;
         private readonly string _sbid;
         public bool UsedPassword { get; private set; }
@@ -226,7 +226,7 @@ namespace PrinterSetup
 
         private string Send(string path, string body)
         {
-            var req = (System.Net.HttpWebRequest)System.Net.WebRequest.Create(_base + path);
+            var req = (HttpWebRequest)WebRequest.Create(_base + path);
             // No proxy, and a 20-second limit on connecting and on each read or write.
             req.Proxy = null; req.Timeout = 20000; req.ReadWriteTimeout = 20000;
             req.CookieContainer = _jar;
@@ -234,7 +234,7 @@ namespace PrinterSetup
             req.Referer = _base + "rui/index.html";
             // With an approval, only a certificate whose fingerprint matches it is accepted,
             // regardless of chain errors. Without one, normal validation must pass cleanly.
-            req.ServerCertificateValidationCallback = delegate(object s, X509Certificate cert, System.Security.Cryptography.X509Certificates.X509Chain chain, SslPolicyErrors errors) {
+            req.ServerCertificateValidationCallback = delegate(object s, X509Certificate cert, X509Chain chain, SslPolicyErrors errors) {
                 return _approval != null
                     ? cert != null && DeviceCertificateTrust.Fingerprint(cert.GetRawCertData()) == _approval.Fingerprint
                     : errors == SslPolicyErrors.None;
@@ -246,7 +246,7 @@ namespace PrinterSetup
                 byte[] bytes = Encoding.ASCII.GetBytes(body); req.ContentLength = bytes.Length;
                 using (var stream = req.GetRequestStream()) stream.Write(bytes, 0, bytes.Length);
             }
-            using (var resp = (System.Net.HttpWebResponse)req.GetResponse())
+            using (var resp = (HttpWebResponse)req.GetResponse())
             using (var reader = new System.IO.StreamReader(resp.GetResponseStream(), Encoding.UTF8))
                 return reader.ReadToEnd();
         }

@@ -234,7 +234,7 @@ internal sealed class CanonNativeWindow {
             byte[] result = new byte[(length + 1) * 2];
             UIntPtr copied;
             if (!ReadProcessMemory(Process, Text, result, new UIntPtr((uint)result.Length), out copied) || (long)copied.ToUInt64() != result.Length) throw new IOException("캐논 목록 값을 읽지 못했어요.");
-            return System.Text.Encoding.Unicode.GetString(result, 0, length * 2);
+            return Encoding.Unicode.GetString(result, 0, length * 2);
         }
 
         internal void Select(IntPtr list, int row) {

@@ -35,14 +35,14 @@ namespace PrinterSetup {
       Controls.Add(panel);
       if (!compact) Controls.Add(right);
       if (compact) {
-        BackColor = System.Drawing.Color.White;
-        panel.Location = System.Drawing.Point.Empty;
+        BackColor = Color.White;
+        panel.Location = Point.Empty;
       }
       panel.Controls.Add(L(compact ? "MELTATRA FTP Setting" : "FTP 스캔 · 복합기 → 이 PC 저장 폴더", 20, 18, Theme.F(13, FontStyle.Bold), Theme.Text));
       lblHint = L("MELTATRA 서버를 만들거나 기존 FTP 서버를 사용합니다.\r\n선택한 저장 폴더를 만들고 FTP 연결을 확인합니다.", 20, 50, Theme.F(9), Theme.Muted);
       panel.Controls.Add(lblHint);
       panel.Controls.Add(L("서버 방식", 20, 90, Theme.F(9.5f), Theme.Text));
-      cboServer = new ComboBox { Location = new System.Drawing.Point(126, 86), Width = 296, DropDownStyle = ComboBoxStyle.DropDownList };
+      cboServer = new ComboBox { Location = new Point(126, 86), Width = 296, DropDownStyle = ComboBoxStyle.DropDownList };
       cboServer.Items.AddRange(new object[] { "MELTATRA FTP 서버 설정", "교세라 FTP 유틸리티" });
       cboServer.SelectedIndex = 0;
       panel.Controls.Add(cboServer);
@@ -55,13 +55,13 @@ namespace PrinterSetup {
       txtPass.UseSystemPasswordChar = true;
       txtPort = Row(panel, "포트", 254, "21"); txtPort.Width = 80;
       panel.Controls.Add(L("FTP 경로", 220, 254, Theme.F(9), Theme.Text));
-      txtRoot = new TextBox { Location = new System.Drawing.Point(300, 250), Width = 120, Text = "/", ReadOnly = true };
+      txtRoot = new TextBox { Location = new Point(300, 250), Width = 120, Text = "/", ReadOnly = true };
       panel.Controls.Add(txtRoot);
-      chkShortcut = new CheckBox { Text = "바탕화면에 스캔폴더 바로가기", Checked = true, AutoSize = true, BackColor = Theme.Card, Location = new System.Drawing.Point(126, 284) };
+      chkShortcut = new CheckBox { Text = "바탕화면에 스캔폴더 바로가기", Checked = true, AutoSize = true, BackColor = Theme.Card, Location = new Point(126, 284) };
       panel.Controls.Add(chkShortcut);
 
       lblServer = L("FTP 서버: 상태 확인 전", 20, 310, Theme.F(9.5f), Theme.Muted);
-      lblServer.AutoSize = false; lblServer.Size = new System.Drawing.Size(400, 32);
+      lblServer.AutoSize = false; lblServer.Size = new Size(400, 32);
       panel.Controls.Add(lblServer);
       btnStart = Theme.Secondary("서버 시작", 20, 350, 124, 32); btnStop = Theme.Secondary("서버 중지", 158, 350, 124, 32); btnHistory = Theme.Secondary("수신 기록", 296, 350, 124, 32);
       panel.Controls.Add(btnStart); panel.Controls.Add(btnStop); panel.Controls.Add(btnHistory);
@@ -287,7 +287,7 @@ namespace PrinterSetup {
           if (IsDisposed) return;
           SetBusy(false);
           RefreshServerStatus();
-          using (var dialog = new Form { Text = "FTP 파일 수신 기록 · 최근 7개 로그 / 최대 100건", ClientSize = new System.Drawing.Size(720, 400), StartPosition = FormStartPosition.CenterParent, Font = Theme.F(9.5f) }) {
+          using (var dialog = new Form { Text = "FTP 파일 수신 기록 · 최근 7개 로그 / 최대 100건", ClientSize = new Size(720, 400), StartPosition = FormStartPosition.CenterParent, Font = Theme.F(9.5f) }) {
             dialog.Controls.Add(new TextBox { Dock = DockStyle.Fill, Multiline = true, ReadOnly = true, ScrollBars = ScrollBars.Both, WordWrap = false, Text = text + "\r\n\r\n연결 테스트용 파일은 제외됩니다. 로그 기록은 지연될 수 있어요." });
             dialog.ShowDialog(this);
           }

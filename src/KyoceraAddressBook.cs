@@ -105,7 +105,7 @@ if(names.some(function(n){return n===null;})||names.length!==(meta.Total===0?0:m
     public static void Validate(string ip,string name,string english,string host,string share,string user,string pass){
         // The dotted-quad pattern rules out the short or numeric forms that IPAddress.TryParse
         // also accepts, such as "10.1".
-        IPAddress parsed; if(!IPAddress.TryParse(ip,out parsed)||parsed.AddressFamily!=AddressFamily.InterNetwork||!System.Text.RegularExpressions.Regex.IsMatch(ip,@"^\d+\.\d+\.\d+\.\d+$")) throw new ArgumentException("복합기 IPv4 주소를 확인해 주세요.");
+        IPAddress parsed; if(!IPAddress.TryParse(ip,out parsed)||parsed.AddressFamily!=AddressFamily.InterNetwork||!Regex.IsMatch(ip,@"^\d+\.\d+\.\d+\.\d+$")) throw new ArgumentException("복합기 IPv4 주소를 확인해 주세요.");
         if(name==null||name.Trim().Length==0||name.Length>32||Regex.IsMatch(name,"[\\x00-\\x1f]"))throw new ArgumentException("주소록 이름은 1~32자로 입력해 주세요.");
         if(english==null||english.Trim().Length==0||english.Length>32||!Regex.IsMatch(english,@"^[A-Za-z0-9 ._-]+$"))throw new ArgumentException("이름(영문)은 영문·숫자 1~32자로 입력해 주세요.");
         if(host==null||host.Length==0||host.Length>64||!Regex.IsMatch(host,@"^[A-Za-z0-9_.-]+$"))throw new ArgumentException("받을 PC의 호스트 이름 또는 IPv4 주소를 선택해 주세요.");
