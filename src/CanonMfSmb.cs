@@ -39,7 +39,7 @@ namespace PrinterSetup
             bool update = same.Count == 1;
             // An existing same-named entry is reused. Otherwise the lowest-listed empty slot is
             // taken.
-            Entry target = update ? same[0] : (entries.FirstOrDefault(x => x.Empty) ?? null);
+            Entry target = update ? same[0] : entries.FirstOrDefault(x => x.Empty);
             if (target == null) throw new InvalidOperationException("즐겨찾기 01~19번에 빈 번호가 없어요.");
 
             string detail = Navigate(session, home, list, target.Number);

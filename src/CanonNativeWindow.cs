@@ -101,8 +101,8 @@ internal sealed class CanonNativeWindow {
         string kind = ClassName(Handle);
         if (kind.IndexOf("SysIPAddress32", StringComparison.OrdinalIgnoreCase) >= 0) {
             byte[] b = address.GetAddressBytes();
-            uint packed = ((uint)b[0] << 24) | ((uint)b[1] << 16) | ((uint)b[2] << 8) | (uint)b[3];
-            Message(Handle, 0x0465, IntPtr.Zero, new IntPtr((long)packed));
+            uint packed = ((uint)b[0] << 24) | ((uint)b[1] << 16) | ((uint)b[2] << 8) | b[3];
+            Message(Handle, 0x0465, IntPtr.Zero, new IntPtr(packed));
         } else if (IsTextIp(kind)) SetText(value);
         else throw new IOException("QUT IP 입력칸 형식을 지원하지 않습니다: " + kind);
         // The value is read back so that a control which silently rejected or reformatted the
@@ -246,8 +246,8 @@ internal sealed class CanonNativeWindow {
         internal void Check(IntPtr list, int row) {
             // 0x2000 in the state-image mask is the checked image of a checkbox list view. The
             // state is read back because the utility may refuse the check.
-            SetState(list, row, 0x2000, unchecked((int)0xf000));
-            if ((Message(list, 0x102C, new IntPtr(row), new IntPtr(unchecked((int)0xf000))) & 0xf000) != 0x2000) throw new IOException("캐논 검색 결과 선택을 확인하지 못했어요.");
+            SetState(list, row, 0x2000, 0xf000);
+            if ((Message(list, 0x102C, new IntPtr(row), new IntPtr(0xf000)) & 0xf000) != 0x2000) throw new IOException("캐논 검색 결과 선택을 확인하지 못했어요.");
         }
         private void SetState(IntPtr list, int row, int state, int mask) {
             byte[] value = new byte[target64 ? 88 : 60];
