@@ -80,15 +80,14 @@ namespace PrinterSetup {
             // exactly once with the SNMP serial. A second prompt throws instead of retrying, which
             // avoids repeated failed admin logins. A #32770 dialog with text, other than the main
             // window with its labels, is surfaced as the tool's own error.
-            var main=Wait(()=>{var existing=WithControl(folder.Id,"1005",ControlType.List); if(existing!=null && existing.Enabled){ Interlocked.Exchange(ref canHide,1); return existing;} var auth=AuthWindow(folder.Id); if(auth!=null){ if(authAttempted) throw new IOException("일련번호로 관리자 인증에 실패했어요. 재시도하지 않았습니다. 장비에 설정한 관리자 암호가 필요합니다."); authAttempted=true; stage="관리자 인증"; Interlocked.Exchange(ref canHide,1); serial=ReadSerial(copier); var pass=auth.PasswordBox(); Write(pass,serial); var ok=auth.ButtonNamed("OK")??auth.ButtonNamed("확인"); if(ok==null) throw new IOException("관리자 인증 확인 버튼을 확인하지 못해 중단했습니다."); ok.Click(); log("선택 GX7000 장비의 초기 관리자 암호를 한 번 시도했습니다. 암호 값은 기록하지 않습니다."); Func<object> authClosed=()=>AuthWindow(folder.Id)==null ? new object() : null; Wait(authClosed,"일련번호 관리자 인증이 완료되지 않았어요. 재시도하지 않았습니다.",10000);} var explicitError=ResultDialog(Windows(folder.Id).Where(h=>CanonNativeWindow.ClassName(h)=="#32770").Select(h=>new CanonNativeWindow(h))); if(explicitError!=null){var errorText=Find(explicitError,"65535",ControlType.Text).Text; if(!string.IsNullOrWhiteSpace(errorText)) throw new IOException("캐논 안내: "+errorText);}
-                return (CanonNativeWindow)null;
+            var main=Wait(()=>{var existing=WithControl(folder.Id,"1005",ControlType.List); if(existing!=null && existing.Enabled){ Interlocked.Exchange(ref canHide,1); return existing;} var auth=AuthWindow(folder.Id); if(auth!=null){ if(authAttempted) throw new IOException("일련번호로 관리자 인증에 실패했어요. 재시도하지 않았습니다. 장비에 설정한 관리자 암호가 필요합니다."); authAttempted=true; stage="관리자 인증"; Interlocked.Exchange(ref canHide,1); serial=ReadSerial(copier); var pass=auth.PasswordBox(); Write(pass,serial); var ok=auth.ButtonNamed("OK")??auth.ButtonNamed("확인"); if(ok==null) throw new IOException("관리자 인증 확인 버튼을 확인하지 못해 중단했습니다."); ok.Click(); log("선택 GX7000 장비의 초기 관리자 암호를 한 번 시도했습니다. 암호 값은 기록하지 않습니다."); Wait(()=>AuthWindow(folder.Id)==null ? new object() : null,"일련번호 관리자 인증이 완료되지 않았어요. 재시도하지 않았습니다.",10000);} var explicitError=ResultDialog(Windows(folder.Id).Where(h=>CanonNativeWindow.ClassName(h)=="#32770").Select(h=>new CanonNativeWindow(h))); if(explicitError!=null){var errorText=Find(explicitError,"65535",ControlType.Text).Text; if(!string.IsNullOrWhiteSpace(errorText)) throw new IOException("캐논 안내: "+errorText);}
+                return null;
             }, "캐논 장비 설정 화면을 확인하지 못했어요.", 45000); serial=null;
             stage="주소록 목록 확인"; log("GX7000 자동 등록: 설정 컨트롤 확인 완료");
             var before=Rows(main); CheckNewDestination(before,name);
             Click(main,"1008");
             stage="주소록 입력";
-            Func<CanonNativeWindow> addWindow=()=>WithControl(folder.Id,"1019",ControlType.Edit);
-            dialog=Wait(addWindow,"캐논 신규 대상 폴더 양식을 찾지 못했어요.");
+            dialog=Wait(()=>WithControl(folder.Id,"1019",ControlType.Edit),"캐논 신규 대상 폴더 양식을 찾지 못했어요.");
             Write(Find(dialog,"1019",ControlType.Edit),name); Write(Find(dialog,"1020",ControlType.Edit),path); Write(Find(dialog,"1022",ControlType.Edit),localUser); Write(Find(dialog,"1023",ControlType.Edit),password); Write(Find(dialog,"1032",ControlType.Edit),"");
             // Each field is read back to check that SetText took effect. Field 1032 must stay
             // empty, which means no PIN.
@@ -98,7 +97,7 @@ namespace PrinterSetup {
             Acknowledge(Success(folder.Id,"연결 테스트에 성공"));
             // Closing the form only confirms the row locally. It is not saved to the device until
             // button 1014.
-            Click(dialog,"1"); Func<object> closed=()=>WithControl(folder.Id,"1019",ControlType.Edit)==null? new object():null; Wait(closed,"캐논 대상 폴더 추가를 확인하지 못했어요.");
+            Click(dialog,"1"); Wait(()=>WithControl(folder.Id,"1019",ControlType.Edit)==null? new object():null,"캐논 대상 폴더 추가를 확인하지 못했어요.");
             dialog=null;
             if(!Preserved(before,Rows(main),name,path)) throw new IOException("대상 폴더 목록이 예상과 달라 프린터에 저장하지 않았어요.");
             saved=true;
@@ -113,12 +112,12 @@ namespace PrinterSetup {
                 bool ready=main.Enabled && !Windows(folder.Id).Any(h=>CanonNativeWindow.ClassName(h)=="#32770") && Preserved(before,Rows(main),name,path);
                 return ready ? new object() : null;
             },"저장 후 주소록을 다시 읽어 확인하지 못했어요.",45000);
-            var reopen=Find(main,"1005",ControlType.List); var after=reopen.Rows(); Predicate<string[]> match=r=>r[0]==name;
-            var found=after.FindIndex(match); if(found<0) throw new IOException("저장된 항목을 확인하기 위해 선택하지 못했어요.");
+            var reopen=Find(main,"1005",ControlType.List); var after=reopen.Rows();
+            var found=after.FindIndex(r=>r[0]==name); if(found<0) throw new IOException("저장된 항목을 확인하기 위해 선택하지 못했어요.");
             reopen.SelectRow(found);
             // The saved row is reopened to compare its fields with the input. The password is not
             // compared.
-            Click(main,"1009"); Func<CanonNativeWindow> edit=()=>WithControl(folder.Id,"1019",ControlType.Edit); dialog=Wait(edit,"저장된 항목을 PIN 없이 다시 열지 못했어요.");
+            Click(main,"1009"); dialog=Wait(()=>WithControl(folder.Id,"1019",ControlType.Edit),"저장된 항목을 PIN 없이 다시 열지 못했어요.");
             bool reread=Read(dialog,"1019")==name && Read(dialog,"1020")==path && Read(dialog,"1022")==localUser && Read(dialog,"1032")=="";
             Click(dialog,"2"); dialog=null; if(!reread) throw new IOException("다시 읽은 대상 폴더 또는 PIN 설정이 입력값과 달라요.");
             Click(main,"1036");

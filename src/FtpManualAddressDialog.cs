@@ -50,9 +50,8 @@ namespace PrinterSetup
             FormBorderStyle = FormBorderStyle.FixedDialog;
             MaximizeBox = MinimizeBox = false;
 
-            var info_title = Theme.MakeLabel("C3326·N500·M6630·MA3500 자동 등록 / 다른 모델은 웹에서 등록", 20, 16,
-                Theme.F(11, FontStyle.Bold), Theme.Text);
-            Controls.Add(info_title);
+            Controls.Add(Theme.MakeLabel("C3326·N500·M6630·MA3500 자동 등록 / 다른 모델은 웹에서 등록", 20, 16,
+                Theme.F(11, FontStyle.Bold), Theme.Text));
             Controls.Add(Theme.MakeLabel("복합기 IP", 20, 97, Theme.F(9.5f), Theme.Text));
             copier = new TextBox { Location = new Point(120, 92), Width = 260 };
             Controls.Add(copier);

@@ -206,9 +206,8 @@ namespace PrinterSetup {
       detailBody.Controls.Add(dSummary);
 
       // The hint and the fetch button share one spot; ShowDetail shows exactly one of them.
-      Label hint = CardLabel("선택하지 않으면 드라이버 기본 설정으로 설치돼요.\r\n여러 개를 선택하면 조합별 프린터를 설치해요.", 16, 350, Theme.F(8.5f), Theme.Muted);
-      detailBody.Controls.Add(hint);
-      fetchHint = hint;
+      fetchHint = CardLabel("선택하지 않으면 드라이버 기본 설정으로 설치돼요.\r\n여러 개를 선택하면 조합별 프린터를 설치해요.", 16, 350, Theme.F(8.5f), Theme.Muted);
+      detailBody.Controls.Add(fetchHint);
       dFetch = Theme.Primary("드라이버 자동 받기 · 설치", 16, 348, 310, 32);
       dFetch.Visible = false;
       dFetch.Click += delegate { FetchAndInstall(); };
@@ -222,8 +221,6 @@ namespace PrinterSetup {
     /// </summary>
     void OnPresetChanged(CheckBox chip) {
       if (_loading || _cur == null) return;
-      _loading = true;
-      _loading = false;
       _cur.Mono = cMono.Checked; _cur.ColorSel = cColor.Checked;
       _cur.Simplex = cSimplex.Checked; _cur.Duplex = cDuplex.Checked;
       // The direction only matters for duplex, so the box is disabled unless the duplex chip is

@@ -262,8 +262,7 @@ namespace PrinterSetup
             using (var process = existing.Length == 1 ? existing[0] : Process.Start(new ProcessStartInfo(path) { UseShellExecute = true, WorkingDirectory = Path.GetDirectoryName(path) }))
             {
                 if (process == null) throw new Exception("교세라 유틸리티를 실행하지 못했어요.");
-                Func<AutomationElement> mainWindow = () => { process.Refresh(); return process.MainWindowHandle == IntPtr.Zero ? null : AutomationElement.FromHandle(process.MainWindowHandle); };
-                var main = Wait(mainWindow, "교세라 유틸리티 화면을 열지 못했어요.");
+                var main = Wait(() => { process.Refresh(); return process.MainWindowHandle == IntPtr.Zero ? null : AutomationElement.FromHandle(process.MainWindowHandle); }, "교세라 유틸리티 화면을 열지 못했어요.");
                 // Stops if a dialog is already open, so input the user is typing is never
                 // overwritten.
                 if (Dialog(main, "Folder Setting") != null || Dialog(main, "Setup") != null) throw new Exception("열려 있는 교세라 Setup / Folder Setting 창을 닫은 뒤 다시 눌러 주세요. 입력 중인 내용은 변경하지 않았어요.");

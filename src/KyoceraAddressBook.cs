@@ -296,7 +296,7 @@ if(names.some(function(n){return n===null;})||names.length!==(meta.Total===0?0:m
         if(FindName(browser,origin,name))throw new InvalidOperationException("같은 주소록 이름이 이미 있어요. 기존 주소를 확인하거나 다른 이름을 입력해 주세요.");
         ClickNavigation(browser,origin,"find('[data-bind=\"click: AddrxAdd\"]')","find('[data-bind=\"click: AddrxAdd\"]').click();return 'new';");
         // 신규 양식이 열리고 개인 번호가 채워질 때까지 잠시 기다린다.
-        string state="",id=TryWait(browser,origin,NewForm,25);
+        string state,id=TryWait(browser,origin,NewForm,25);
         if(id.Length==0){state="";
             try{state=browser.Evaluate(Script(origin,ContactState));}catch(InvalidOperationException){}
             if(state=="not-opened"){
