@@ -63,7 +63,6 @@ if(names.some(function(n){return n===null;})||names.length!==(meta.Total===0?0:m
     /// </summary>
     const string ContactClosed = "return docs.some(function(d){return Array.from(d.querySelectorAll('iframe')).some(function(f){return visible(f)&&/AddrBook_Addr_NewCntct_Prpty\\.htm/i.test(f.getAttribute('src')||'');});})?'':'closed';";
 
-    static Predicate<string> pg;
     public static bool IsSupported(string model) {
         return Regex.IsMatch(model ?? "", @"\b(?:M6630(?:cidn)?|MA3500cifx)\b", RegexOptions.IgnoreCase);
     }
