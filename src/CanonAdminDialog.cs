@@ -43,10 +43,10 @@ namespace PrinterSetup
             Controls.Add(note);
 
             Controls.Add(Theme.MakeLabel(mf ? "시스템 관리자 ID" : "관리자 아이디", 22, 111, Theme.F(9.5f), Theme.Text));
-            account = new TextBox { Location = new Point(152, 108), Width = 266, Text = mf ? "7000000" : "Administrator" };
+            account = new TextBox { Location = new Point(152, 108), Width = 266, Text = mf ? CanonMfSmb.DefaultAdminId : "Administrator" };
             Controls.Add(account);
             Controls.Add(Theme.MakeLabel(mf ? "시스템 관리자 PIN" : "관리자 비밀번호", 22, 156, Theme.F(9.5f), Theme.Text));
-            password = new TextBox { Location = new Point(152, 153), Width = 266, UseSystemPasswordChar = true, Text = mf ? "7000000" : "" };
+            password = new TextBox { Location = new Point(152, 153), Width = 266, UseSystemPasswordChar = true, Text = mf ? CanonMfSmb.DefaultAdminPin : "" };
             Controls.Add(password);
             var side = Theme.MakeLabel("SMB 공유폴더 계정의 비밀번호와는 별개입니다.", 22, 200, Theme.F(9f), Theme.Muted);
             Controls.Add(side);

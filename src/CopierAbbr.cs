@@ -17,9 +17,9 @@ namespace PrinterSetup
     static class CopierAbbr
     {
         // SmbScanPanel.RunTest compares SmbCheck's answer with this text.
-        const string ActualScanRequired = "MELTATRA_ACTUAL_SCAN_REQUIRED";
+        internal const string ActualScanRequired = "MELTATRA_ACTUAL_SCAN_REQUIRED";
         // SmbScanPanel looks for exactly this text to offer the manual path for old bizhub models.
-        const string OldModelMessage = "이 복합기는 주소록 새 등록 요청을 받지 않았어요. 구형 장비(예: 코니카미놀타 bizhub C280)는 등록 방식이 달라 아직 자동 등록이 안 돼요.\r\n" +
+        internal const string OldModelMessage = "이 복합기는 주소록 새 등록 요청을 받지 않았어요. 구형 장비(예: 코니카미놀타 bizhub C280)는 등록 방식이 달라 아직 자동 등록이 안 돼요.\r\n" +
             "아래 [진단 정보 보내기]를 눌러 주시면 지원을 준비할게요. 그동안은 복합기 화면에서 직접 등록해 주세요.";
 
         // ---------------------------------------------------------------- the registration record

@@ -674,8 +674,7 @@ namespace PrinterSetup
                         stepAbbr.Set(2, model + " (" + copier + ") 주소록에 [" + name + "] 등록 완료\r\n(\\\\" + host + "\\" + share + ", 계정 " + user + ")");
                         stepTest.Set(0, "[연결 테스트]를 눌러 확인해 주세요.");
                     }
-                    else if (err.IndexOf("이 복합기는 주소록 새 등록 요청을 받지 않았어요. 구형 장비(예: 코니카미놀타 bizhub C280)는 등록 방식이 달라 아직 자동 등록이 안 돼요.\r\n" +
-                        "아래 [진단 정보 보내기]를 눌러 주시면 지원을 준비할게요. 그동안은 복합기 화면에서 직접 등록해 주세요.", StringComparison.Ordinal) >= 0)
+                    else if (err.IndexOf(CopierAbbr.OldModelMessage, StringComparison.Ordinal) >= 0)
                     {
                         MessageBox.Show(this,
                             "이 복합기는 구형 장비라 자동 등록이 안 돼요.\r\n다음 창에 나오는 값으로 복합기 화면에서 직접 등록해 주세요.\r\n\r\n" +
@@ -779,7 +778,7 @@ namespace PrinterSetup
                     string fail = CopierAbbr.SmbCheck(copier, copierPcIp, user, pass, _shell.Logger.Write, out storedHost);
                     // This sentinel means the copier cannot run a remote test; the stored address
                     // book entry is checked instead, against the registered host if known.
-                    if (fail == "MELTATRA_ACTUAL_SCAN_REQUIRED")
+                    if (fail == CopierAbbr.ActualScanRequired)
                     {
                         string checkedHost = regHost.Length > 0 ? regHost : copierPcIp;
                         string storageFail = CopierAbbr.CheckStoredSmb(copier, checkedHost, share, user, _shell.Logger.Write);
