@@ -70,7 +70,7 @@ namespace PrinterSetup {
             if(Process.GetProcessesByName("cnfsuapp").Length>0) throw new IOException("열려 있는 캐논 Folder Setting Utility를 닫고 다시 눌러 주세요. 입력 중인 설정은 변경하지 않았어요.");
             var device=Snmp.Query(copier,"public"); if(device==null || !CanonGxAddressBook.IsSupported(device.Combined)) throw new IOException("선택 IP에서 GX7000 장비를 확인하지 못해 등록하지 않았어요.");
             string path="\\\\"+host+"\\"+share,localUser=(host.Equals(Environment.MachineName,StringComparison.OrdinalIgnoreCase)||Snmp.LocalAddresses().Contains(host))?Environment.MachineName+"\\"+user:user; string serial=null; CanonNativeWindow dialog=null; bool saved=false,requested=false; string stage="시작";
-            using(var previous=CanonQutConnection.Open(tool,copier,log)) using(Process folder=previous.Folder) {
+            using(var qut=CanonQutConnection.Open(tool,copier,log)) using(Process folder=qut.Folder) {
             if(folder==null) throw new IOException("캐논 폴더 설정을 시작하지 못했어요.");
             // The timer hides every window of the tool every 40 ms, but only after canHide is set.
             // Windows that appear before the tool is ready stay visible until then.

@@ -158,8 +158,8 @@ if(names.some(function(n){return n===null;})||names.length!==(meta.Total===0?0:m
     
     static AddressPage Page(IKyoceraBrowser browser,string origin,int expected){
         // 현재 목록 페이지를 읽는다. expected가 0이 아니면 그 페이지가 표시될 때까지 기다린다.
-        string inserted=Wait(browser,origin,ReadPage+"return ("+expected+"===0||meta.Page==="+expected+")?JSON.stringify(meta):'';","주소장 목록을 읽지 못했어요. 저장하지 않았습니다.");
-        AddressPage p=new JavaScriptSerializer().Deserialize<AddressPage>(inserted);ValidatePage(p);return p;
+        string json=Wait(browser,origin,ReadPage+"return ("+expected+"===0||meta.Page==="+expected+")?JSON.stringify(meta):'';","주소장 목록을 읽지 못했어요. 저장하지 않았습니다.");
+        AddressPage p=new JavaScriptSerializer().Deserialize<AddressPage>(json);ValidatePage(p);return p;
     }
     /// <summary>
     /// Paging is done by pointing the list frame to arg1=page, with arg2 reset and arg3 cleared.

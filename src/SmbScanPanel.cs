@@ -465,7 +465,7 @@ namespace PrinterSetup
             string path, share, user, pass;
             if (!PrepareAuto(out need, out path, out share, out user, out pass)) return;
             List<string> regs = CopierAbbr.RegisteredCopiers(share);
-            string copier, name, model0, host, english;
+            string copier, name, pickedModel, host, english;
             bool auto, favorite;
             using (CopierPickDialog pick = new CopierPickDialog(share, false, regs.Count > 0 ? regs[0] : "",
                 RegName("", share), user, pass))
@@ -474,7 +474,7 @@ namespace PrinterSetup
                 copier = pick.CopierIp;
                 name = pick.EntryName;
                 auto = pick.IsAuto;
-                model0 = pick.Model;
+                pickedModel = pick.Model;
                 host = pick.SelectedHost;
                 english = pick.EnglishName;
                 favorite = pick.Favorite;
@@ -484,7 +484,7 @@ namespace PrinterSetup
             // replace it.
             string canonAdminUser = "Administrator";
             string canonAdminPassword = null;
-            bool canonGx = CanonGxAddressBook.IsSupported(model0);
+            bool canonGx = CanonGxAddressBook.IsSupported(pickedModel);
             if (canonGx)
             {
                 try { CanonGxSmb.Validate(copier, name, host, share, user, pass); }
@@ -496,21 +496,21 @@ namespace PrinterSetup
                 // GX models always register automatically, whatever the picker chose.
                 auto = true;
             }
-            bool canonCompatibility = auto && CanonAddressBook.IsCompatibility(model0);
+            bool canonCompatibility = auto && CanonAddressBook.IsCompatibility(pickedModel);
             if (canonCompatibility)
             {
-                using (CanonAdminDialog admin = new CanonAdminDialog(model0))
+                using (CanonAdminDialog admin = new CanonAdminDialog(pickedModel))
                 {
                     if (admin.ShowDialog(this) != DialogResult.OK) return;
                     canonAdminUser = admin.Account;
                     canonAdminPassword = admin.Password;
                 }
             }
-            bool canonMf = auto && CanonMfSmb.IsSupported(model0);
+            bool canonMf = auto && CanonMfSmb.IsSupported(pickedModel);
             string mfAdminId = null, mfAdminPin = null;
             if (canonMf)
             {
-                using (CanonAdminDialog admin = new CanonAdminDialog(model0, true))
+                using (CanonAdminDialog admin = new CanonAdminDialog(pickedModel, true))
                 {
                     if (admin.ShowDialog(this) != DialogResult.OK) return;
                     mfAdminId = admin.Account;
@@ -525,7 +525,7 @@ namespace PrinterSetup
                     "선택한 받을 PC: " + host + "\r\n" +
                     "스캔 목적지: \\\\" + host + "\\" + share + "\r\n" +
                     "저장 폴더: " + path +
-                    (CanonAddressBook.IsSupported(model0) ? "\r\n같은 이름의 SMB 수신인이 하나 있으면 위 설정으로 수정합니다." : "") +
+                    (CanonAddressBook.IsSupported(pickedModel) ? "\r\n같은 이름의 SMB 수신인이 하나 있으면 위 설정으로 수정합니다." : "") +
                     "\r\n\r\n이 값으로 폴더 설정과 주소록 등록을 진행할까요?",
                     "스캔 받을 PC 확인", MessageBoxButtons.YesNo, MessageBoxIcon.Question) != DialogResult.Yes)
                 return;
@@ -552,7 +552,7 @@ namespace PrinterSetup
                         // Connect, model match and format prep all run before Setup, so a wrong
                         // admin password or model leaves the PC share untouched.
                         client = CanonAddressBook.Connect(copier, canonAdminPassword, canonAdminUser);
-                        if (CanonAddressBook.ModelCode(client.ModelName) != CanonAddressBook.ModelCode(model0))
+                        if (CanonAddressBook.ModelCode(client.ModelName) != CanonAddressBook.ModelCode(pickedModel))
                             throw new InvalidOperationException("선택한 기종과 웹 화면의 기종이 달라 등록하지 않았어요.");
                         _shell.UI(delegate { stepAbbr.Set(1, "캐논 SMB 주소록 호환 양식 확인 중..."); });
                         CanonSmbCompatibility.Prepare(client, name, host, share, user);
@@ -594,13 +594,13 @@ namespace PrinterSetup
                     _shell.UI(delegate
                     {
                         bool done;
-                        using (ManualAbbrDialog dlg = new ManualAbbrDialog(copier, model0, name, host, share, user, pass))
+                        using (ManualAbbrDialog dlg = new ManualAbbrDialog(copier, pickedModel, name, host, share, user, pass))
                             done = dlg.ShowDialog(this) == DialogResult.OK;
                         if (done)
                         {
                             CopierAbbr.Remember(copier, host, share, name, "manual");
-                            _shell.Logger.Write("복합기 주소록 직접 등록 표시 (" + model0 + " " + copier + ", 이름 " + name + ", \\\\" + host + "\\" + share + ")");
-                            stepAbbr.Set(2, (model0.Length > 0 ? model0 + " " : "") + "(" + copier + ") 주소록에 [" + name + "] 직접 등록 완료");
+                            _shell.Logger.Write("복합기 주소록 직접 등록 표시 (" + pickedModel + " " + copier + ", 이름 " + name + ", \\\\" + host + "\\" + share + ")");
+                            stepAbbr.Set(2, (pickedModel.Length > 0 ? pickedModel + " " : "") + "(" + copier + ") 주소록에 [" + name + "] 직접 등록 완료");
                             stepTest.Set(0, "[연결 테스트]로 PC 쪽을 확인하고, 복합기에서 실제로 스캔해 보세요.");
                         }
                         else
@@ -614,9 +614,9 @@ namespace PrinterSetup
                 string model = null, err = null;
                 try
                 {
-                    bool canon = CanonAddressBook.IsSupported(model0);
-                    bool kyocera = KyoceraAddressBook.IsSupported(model0);
-                    bool xerox = XeroxAddressBook.IsSupported(model0);
+                    bool canon = CanonAddressBook.IsSupported(pickedModel);
+                    bool kyocera = KyoceraAddressBook.IsSupported(pickedModel);
+                    bool xerox = XeroxAddressBook.IsSupported(pickedModel);
                     // Each vendor branch can set model; a later branch overwrites an earlier one.
                     // Anything still null falls through to the generic Canon or CopierAbbr path
                     // below.
@@ -631,10 +631,10 @@ namespace PrinterSetup
                     }
                     if (kyocera)
                         model = KyoceraAddressBook.RegisterSmb(copier, name, english, host, share, user, pass, _shell.Logger.Write,
-                            model0.IndexOf("MA3500cifx", StringComparison.OrdinalIgnoreCase) >= 0);
+                            pickedModel.IndexOf("MA3500cifx", StringComparison.OrdinalIgnoreCase) >= 0);
                     // With no known model, a Canon login without a password is tried first;
                     // NotSupportedException means "not Canon", and the generic path then runs.
-                    if (model0.Length == 0 && model == null)
+                    if (pickedModel.Length == 0 && model == null)
                     {
                         // 기종을 모르면 캐논 웹 화면으로 한 번 시도해 본다
                         try
@@ -681,23 +681,23 @@ namespace PrinterSetup
                             "등록 후 오른쪽 [진단 정보 보내기]를 눌러 주시면 자동 등록을 준비할게요.",
                             "복합기 주소록", MessageBoxButtons.OK, MessageBoxIcon.Information);
                         bool done;
-                        using (ManualAbbrDialog dlg = new ManualAbbrDialog(copier, model0, name, host, share, user, pass))
+                        using (ManualAbbrDialog dlg = new ManualAbbrDialog(copier, pickedModel, name, host, share, user, pass))
                             done = dlg.ShowDialog(this) == DialogResult.OK;
                         if (done)
                         {
                             CopierAbbr.Remember(copier, host, share, name, "manual");
-                            _shell.Logger.Write("구형 장비 직접 등록 표시 (" + model0 + " " + copier + ", 이름 " + name + ", \\\\" + host + "\\" + share + ")");
+                            _shell.Logger.Write("구형 장비 직접 등록 표시 (" + pickedModel + " " + copier + ", 이름 " + name + ", \\\\" + host + "\\" + share + ")");
                             stepAbbr.Set(2, "자동 등록 안 되는 구형 복합기 → (" + copier + ") 주소록에 [" + name + "] 직접 등록 완료");
                             stepTest.Set(0, "[연결 테스트]로 PC 쪽을 확인하고, 복합기에서 실제로 스캔해 보세요.");
                         }
                         else
                             stepAbbr.Set(3, "자동 등록이 안 되는 구형 복합기예요. 복합기 화면에서 직접 등록해 주세요.");
-                        OfferDiagnostics(copier, "SMB 주소록 등록 (" + model0 + ")", err);
+                        OfferDiagnostics(copier, "SMB 주소록 등록 (" + pickedModel + ")", err);
                     }
                     else if (err.IndexOf("지원하지 않아요", StringComparison.Ordinal) >= 0)
                     {
                         bool done;
-                        using (ManualAbbrDialog dlg = new ManualAbbrDialog(copier, model0, name, host, share, user, pass))
+                        using (ManualAbbrDialog dlg = new ManualAbbrDialog(copier, pickedModel, name, host, share, user, pass))
                             done = dlg.ShowDialog(this) == DialogResult.OK;
                         if (done)
                         {
@@ -711,7 +711,7 @@ namespace PrinterSetup
                     else
                     {
                         stepAbbr.Set(3, Brief(err));
-                        OfferDiagnostics(copier, "SMB 주소록 등록 (" + model0 + ")", err);
+                        OfferDiagnostics(copier, "SMB 주소록 등록 (" + pickedModel + ")", err);
                     }
                     SetBusy(false);
                 });
