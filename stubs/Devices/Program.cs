@@ -31,7 +31,7 @@ namespace Devices
             {
                 string[] p = arg.Split('=');
                 Func<string, Device> make;
-                // Kinds whose stand-ins are not written yet are skipped, so the rest of the office still starts.
+                // An unknown kind is skipped with a warning, so the rest of the office still starts.
                 if (p.Length != 2 || !Kinds.TryGetValue(p[1], out make)) { Console.Error.WriteLine("skipped, unknown device: " + arg); continue; }
                 started.Add(make(p[0]).Start());
                 Console.WriteLine(p[1] + " on " + p[0]);
